@@ -14,6 +14,13 @@ namespace Jalmebex.Domain
 		JalmebexHome,
 		TA031,
 		TA023,
-		Unsupported
+		Unsupported,
+		MODEL_TA01I,
+		MODEL_TAO1I,
+		MODEL_TAO1X,
+		IC100,
+		IC100S,
+		JalmeBex700Series,
+		JalmeBexDisposablePen
 	}
 }

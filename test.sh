@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Builds every part and runs all the tests under Mono (the forms tests under Xvfb).
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+if [ -f stubs/ptyserial/ptyserial.c ]; then
+  gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
+fi
+dotnet build Jalmebex.slnx -c Release -nologo -v q
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=$(mktemp)
+status=0
+xvfb-run -a mono "$runner" tests/*/bin/Release/net48/*.Tests.dll -parallel none | tee "$out" || status=$?
+# The plain closing line: N passed, N failed.
+grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" |
+  awk -F'[:,] *' '{t+=$2; e+=$4; f+=$6; s+=$8} END {printf "%d passed, %d failed, %d skipped\n", t-f-e-s, f+e, s}'
+rm -f "$out"
+exit $status
