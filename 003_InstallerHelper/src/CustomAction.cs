@@ -88,6 +88,12 @@ namespace InstallerHelper
             }
         }
 
+        public override void Uninstall(IDictionary savedState)
+        {
+            base.Uninstall(savedState);
+            CleanRegistry();
+        }
+
         private void StopBackgroundProcess()
         {
             // The name is given without ".exe". When nothing is running, the array is empty.
