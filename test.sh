@@ -13,7 +13,7 @@ out=$(mktemp)
 status=0
 xvfb-run -a mono "$runner" tests/*/bin/Release/net48/*.Tests.dll -parallel none | tee "$out" || status=$?
 # The plain closing line: N passed, N failed.
-grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" |
-  awk -F'[:,] *' '{t+=$2; e+=$4; f+=$6; s+=$8} END {printf "%d passed, %d failed, %d skipped\n", t-f-e-s, f+e, s}'
+grep -oE 'Total: +[0-9]+, Errors: +[0-9]+, Failed: +[0-9]+, Skipped: +[0-9]+' "$out" | tr -dc '0-9\n ' |
+  awk '{t+=$1; e+=$2; f+=$3; s+=$4} END {printf "%d passed, %d failed, %d skipped\n", t-f-e-s, f+e, s}'
 rm -f "$out"
 exit $status
