@@ -6,6 +6,9 @@ export MONO_IOMAP=all
 if [ -f stubs/ptyserial/ptyserial.c ]; then
   gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
 fi
+# The wininet stand-in, found by Mono for DllImport("wininet.dll") as libwininet.so.
+gcc -shared -fPIC -O2 -o stubs/wininet/libwininet.so stubs/wininet/wininet.c
+export LD_LIBRARY_PATH="$PWD/stubs/wininet${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 dotnet build Jalmebex.slnx -c Release -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
