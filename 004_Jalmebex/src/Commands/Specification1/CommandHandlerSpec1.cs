@@ -146,10 +146,11 @@ namespace Jalmebex.Commands.Specification1
             if (parsed == null)
                 parsed = CommandSpec1.FromBytes(resp, ParamS1.EOD);
 
-            error = parsed.ErrorCode;
-
             // examine end of data, and take account of missing (0) data also so that we never get stuck
             end = (resp.Length == 0 || resp[0] == 0xFF || resp[0] == 0x00 || (parsed != null && parsed[ParamS1.EOD] != null));
+
+            if (!end)
+                error = parsed.ErrorCode;
 
             if (parsed != null && parsed.ErrorCode == CommandErrorCode.NO_ERROR && !end)
             {
@@ -184,8 +185,8 @@ namespace Jalmebex.Commands.Specification1
             var list = new List<TonometerMeasurement>();
             var error = CommandErrorCode.NO_ERROR;
             var end = false;
-            // The error from the last reply wins, and the loop runs until the device signals end
-            // of data.
+            // The error from the last reading reply wins (the end-of-data reply is none), and the
+            // loop runs until the device signals end of data.
             while (!end)
             {
                 var meas = GetNextMeasurement(writer, out end, ref error);
