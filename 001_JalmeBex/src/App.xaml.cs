@@ -1,6 +1,4 @@
-using Jalmebex.Communications;
 using Jalmebex.Properties;
-using Jalmebex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

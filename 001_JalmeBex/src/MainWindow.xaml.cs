@@ -22,7 +22,7 @@ using Microsoft.Win32;
 using Jalmebex.Connections;
 using Jalmebex;
 
-using Extensions;
+using Jalmebex.Extensions;
 using Jalmebex.CsvOutput;
 
 using Jalmebex.ViewModels;
@@ -1039,7 +1039,7 @@ namespace Jalmebex
                     ApplicationLogic.StateMachine.PropertyChanged += StateMachine_PropertyChanged2;
                     break;
                 case TonometerStatus.TONOMETER_CONNECTING:
-                    if (tonometer.ConnectionType == ConnectionType.BLUETOOTH)
+                    if (tonometer.ConnectionType == ConnectionType.BLE)
                     {
                         ApplicationLogic.StateMachine.State = State.BleDeviceIsBeingConnected;
                     }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Jalmebex.Communication.Protocol.Model.Ft;
 using Jalmebex.Connections;
 using Jalmebex.Domain;
 using Jalmebex.EXPORT;
@@ -267,15 +266,15 @@ namespace Jalmebex.AppLogic
             {
                 // IC200 and Pro measurements are never cleared from the device. Other models are
                 // cleared only when notClear is false.
-                if (StateMachine.ActivatedTonometer.Description.Model != DeviceType.JalmebexIC200 &&
+                if (StateMachine.ActivatedTonometer.Description.Model != DeviceType.TA031 &&
                     StateMachine.ActivatedTonometer.Description.Model != DeviceType.JalmebexPro &&
                     !notClear)
                 {
-                    StateMachine.ActivatedTonometer.ClearMeasurements();
+                    StateMachine.ActivatedTonometer.ClearMeasurements(false);
                 }
                 // Home always gets the transmitted-from-device state. Home2 gets it only when
                 // notClear is false.
-                StateMachine.State = des.Model == DeviceType.JalmebexHome || (des.Model == DeviceType.JalmebexHome2 && !notClear)
+                StateMachine.State = des.Model == DeviceType.JalmebexHome || (des.Model == DeviceType.TA023 && !notClear)
                     ? State.DeviceMeasurementsHaveSuccessfullyBeenTransmitted
                     : State.TransferredMeasurementsSuccessfully;
                 Logger.Info("Posting measurements successful");
@@ -352,7 +351,7 @@ namespace Jalmebex.AppLogic
             isLoggedIn = LoginToBackend(tonometer.Description.Serial);
 
             // Read Hide/RentalMode from cloud or device
-            if (tonometer.Description.Model == DeviceType.JalmebexHome2 || tonometer.Description.Model == DeviceType.JalmebexHome)
+            if (tonometer.Description.Model == DeviceType.TA023 || tonometer.Description.Model == DeviceType.JalmebexHome)
             {
                 Settings settings = null;
                 if (isLoggedIn == true)
@@ -418,8 +417,8 @@ namespace Jalmebex.AppLogic
             // For models other than IC200 and Home2, an empty read triggers one device reset and
             // ends this run. _retries survives across runs, so a later run that is still empty
             // goes on.
-            if (error == TonometerError.TONOMETER_NO_NEW_MEASUREMENTS && tonometer.Description.Model != DeviceType.JalmebexIC200
-                && tonometer.Description.Model != DeviceType.JalmebexHome2 && _retries < MAX_LOADING_MEASUREMENTS_RETRIES)
+            if (error == TonometerError.TONOMETER_NO_NEW_MEASUREMENTS && tonometer.Description.Model != DeviceType.TA031
+                && tonometer.Description.Model != DeviceType.TA023 && _retries < MAX_LOADING_MEASUREMENTS_RETRIES)
             {
                 _retries++;
                 tonometer.Reset();
@@ -476,10 +475,10 @@ namespace Jalmebex.AppLogic
                     case DeviceType.JalmebexPro:
                         StateMachine.SwUpdates.JalmebexProUpdate = device.deviceFirmwareUpdate;
                         break;
-                    case DeviceType.JalmebexIC200:
+                    case DeviceType.TA031:
                         StateMachine.SwUpdates.JalmebexIC200Update = device.deviceFirmwareUpdate;
                         break;
-                    case DeviceType.JalmebexHome2:
+                    case DeviceType.TA023:
                         StateMachine.SwUpdates.JalmebexHome2Update = device.deviceFirmwareUpdate;
                         break;
                     default:
@@ -508,7 +507,7 @@ namespace Jalmebex.AppLogic
             }
 
             // Only USB devices are polled. Other connections end the routine here.
-            if (connectionType != ConnectionType.Usb) return;
+            if (connectionType != ConnectionType.USB) return;
             _pollingCancellationCounter = 0;
             PollNewMeasurements(tonometer);
         }

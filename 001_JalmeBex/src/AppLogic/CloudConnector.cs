@@ -26,7 +26,7 @@ namespace Jalmebex.AppLogic
         static int GetTimeZoneOffsetInMinutes(DateTimeOffset date, DeviceType model = default(DeviceType))
         {
             int dateOffsetInMinutes = 0;
-            if (model == DeviceType.IC200)
+            if (model == DeviceType.TA031)
             {
                 string dateTimeFormat = date.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture);
                 dateTimeFormat = dateTimeFormat.Replace(":", "");
@@ -80,7 +80,7 @@ namespace Jalmebex.AppLogic
                         Date = deviceDt.ToString("yyyy'-'MM'-'dd"),
                         Time = deviceDt.ToString("HH':'mm':'ss"),
                         TimezoneOffsetMinutes = GetTimeZoneOffsetInMinutes(deviceDt, model),
-                        DeviceHasTimezone = model == DeviceType.IC200 ? true : false
+                        DeviceHasTimezone = model == DeviceType.TA031 ? true : false
                     }
                 }
             };
@@ -109,8 +109,8 @@ namespace Jalmebex.AppLogic
                     default:
                         // For other models, an Unknown attitude maps to Unknown, Pro maps to Pro,
                         // and anything else maps to Tono.
-                        measurementMode = item.DeviceAttitude == DeviceAttitude.Unknown ? Measurement.Types.Mode.Unknown :
-                                            item.DeviceAttitude == DeviceAttitude.Pro ? Measurement.Types.Mode.Pro :
+                        measurementMode = item.DeviceAttitude == DeviceAttitude.Undefined ? Measurement.Types.Mode.Unknown :
+                                            item.DeviceAttitude == DeviceAttitude.Horizontal ? Measurement.Types.Mode.Pro :
                                             Measurement.Types.Mode.Tono;
                         break;
                 }
@@ -126,7 +126,7 @@ namespace Jalmebex.AppLogic
                         Date = dt.ToString("yyyy'-'MM'-'dd"),
                         Time = dt.ToString("HH':'mm':'ss"),
                         TimezoneOffsetMinutes = GetTimeZoneOffsetInMinutes(dt, model),
-                        DeviceHasTimezone = model == DeviceType.IC200 ? true : false
+                        DeviceHasTimezone = model == DeviceType.TA031 ? true : false
                     },
                     Iop = item.Pressure,
                     Mode = measurementMode,

@@ -233,7 +233,7 @@ namespace Jalmebex.EXPORT
             string machineSerialNumber = serial;
             string machineFirmwareVersion = fw;
             // Device types not listed here send an empty machineModel.
-            string mDeviceType = (deviceType == Domain.DeviceType.Home ? "JALMEBEX_HOME" : (deviceType == Domain.DeviceType.Pro ? "JALMEBEX_PRO" : (deviceType == Domain.DeviceType.IC200 ? "JALMEBEX_IC200" : (deviceType == Domain.DeviceType.Home2 ? "JALMEBEX_HOME2" : ""))));
+            string mDeviceType = (deviceType == Domain.DeviceType.JalmebexHome ? "JALMEBEX_HOME" : (deviceType == Domain.DeviceType.JalmebexPro ? "JALMEBEX_PRO" : (deviceType == Domain.DeviceType.TA031 ? "JALMEBEX_IC200" : (deviceType == Domain.DeviceType.TA023 ? "JALMEBEX_HOME2" : ""))));
             try
             {
                 Logger.Info("Request jalmeBex Export and tonometer firmware updates from the Device Register!", Jalmebex.EventId.Service);

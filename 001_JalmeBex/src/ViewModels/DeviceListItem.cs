@@ -156,7 +156,7 @@ namespace Jalmebex.ViewModels {
 		/// <summary>
 		/// CAN the device be unpaired?
 		/// </summary>
-		public bool IsUnpairable => (_connectionType == Connections.ConnectionType.Bluetooth) && State["paired"];
+		public bool IsUnpairable => (_connectionType == Connections.ConnectionType.BLE) && State["paired"];
 
 		/// <summary>
 		/// Is the connection initialized?
@@ -165,9 +165,9 @@ namespace Jalmebex.ViewModels {
 			get {
 				// USB connections count as initialized without pairing. Only Bluetooth depends on
 				// the "paired" flag.
-				if ((_connectionType == Connections.ConnectionType.USB0) || (_connectionType == Connections.ConnectionType.USBHID))
+				if (_connectionType == Connections.ConnectionType.USB)
 					return true;
-				if (_connectionType == Connections.ConnectionType.Bluetooth) {
+				if (_connectionType == Connections.ConnectionType.BLE) {
 					return State["paired"];
 				}
 				return false;

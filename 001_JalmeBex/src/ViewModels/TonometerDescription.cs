@@ -134,7 +134,7 @@ namespace Jalmebex.ViewModels {
 		/// Check if the description is valid and can be used to store measurements.
 		/// </summary>
 		/// <returns>Validity.</returns>
-		public bool IsValid => Serial != null && Serial != "" && Software != null && Software != "" && Model != DeviceType.Unknown;
+		public bool IsValid => Serial != null && Serial != "" && Software != null && Software != "" && Model != DeviceType.None;
 
 		/// <summary>
 		/// Check whether the description has unhandled measurements (measurements that are not saved and not posted yet)
@@ -188,7 +188,7 @@ namespace Jalmebex.ViewModels {
 				if (Serial != null && Measurements.Count > 0)
 				{
 					// all unsaved measurements should be posted, unless in local mode
-					if ((Model == DeviceType.JalmeBexPRO) || (Model == DeviceType.JalmeBex700Series) || (Model == DeviceType.JalmeBexHOME))
+					if ((Model == DeviceType.JalmebexPro) || (Model == DeviceType.JalmeBex700Series) || (Model == DeviceType.JalmebexHome))
 					{
 						// Local mode always allows removal. Otherwise nothing may be unhandled and
 						// at least one measurement must not yet be marked deleted.
@@ -336,11 +336,11 @@ namespace Jalmebex.ViewModels {
 			// The gap runs from prevMeasurement to measurement. When it exceeds 15 minutes, the
 			// sequence restarts at the right eye.
 			if ((measurement.MeasurementTime - prevMeasurement.MeasurementTime) > new TimeSpan(0, 15, 0))
-				return Eye.OD; // more than 15 minutes between measurements → default to right eye
+				return Eye.Right; // more than 15 minutes between measurements → default to right eye
 
 			if (prevMeasurement.IsValidMeasurement) {
 				// Next measurement is the opposite eye if previous measurement was valid and the same eye otherwise
-				return eyeDefault == Eye.OD ? Eye.OS : Eye.OD;
+				return eyeDefault == Eye.Right ? Eye.Left : Eye.Right;
 			}
 
 			// An invalid previous reading keeps the same eye. Example: OD valid then next gives
@@ -350,11 +350,12 @@ namespace Jalmebex.ViewModels {
 
 		private void CorrectMeasurementsEyeValues(ref List<TonometerMeasurement> measurements) {
 			if (measurements.Count > 0) {
-				// The first entry in the list always starts as the right eye.
-				measurements[0].Eye = Eye.OD;
+				// The list is newest first, so the walk starts at the oldest entry, the last one,
+				// which always starts as the right eye.
+				measurements[measurements.Count - 1].Eye = Eye.Right;
 
-				for (int i = 1; i < measurements.Count; i++) {
-					measurements[i].Eye = DecideNextEyeDefault(measurements[i - 1].Eye, measurements[i - 1], measurements[i]);
+				for (int i = measurements.Count - 2; i >= 0; i--) {
+					measurements[i].Eye = DecideNextEyeDefault(measurements[i + 1].Eye, measurements[i + 1], measurements[i]);
 				}
 			}
 		}

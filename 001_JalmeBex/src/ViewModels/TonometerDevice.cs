@@ -13,7 +13,7 @@ namespace Jalmebex.ViewModels {
 		/// <summary>
 		/// Gets the connection type of the device.
 		/// </summary>
-		public Connections.ConnectionType ConnectionType => _controller == null ? Connections.ConnectionType.USBHID : _controller.ConnectionType;
+		public Connections.ConnectionType ConnectionType => _controller == null ? Connections.ConnectionType.USB : _controller.ConnectionType;
 
 		/// <summary>
 		/// Indicates if the device is active.
@@ -49,7 +49,7 @@ namespace Jalmebex.ViewModels {
 		private TonometerError IsTonometerDescriptionValid() {
 			if (Description.Serial == "") return TonometerError.TONOMETER_SERIAL_IS_NULL;
 			if (Description.Software == "") return TonometerError.TONOMETER_SOFTWARE_IS_NULL;
-			if (Description.Model == DeviceType.Unknown || Description.Model == DeviceType.ID_Err) return TonometerError.TONOMETER_MODEL_IS_NULL;
+			if (Description.Model == DeviceType.None || Description.Model == DeviceType.Unsupported) return TonometerError.TONOMETER_MODEL_IS_NULL;
 			return TonometerError.TONOMETER_NO_ERROR;
 		}
 
@@ -81,7 +81,7 @@ namespace Jalmebex.ViewModels {
 			{
 				// For the HOME model without internet, the stored rental status is left unchanged,
 				// yet the call still reports success.
-				if (Description.Model != DeviceType.JalmeBexHOME || ApplicationLogic.IsInternetConnected)
+				if (Description.Model != DeviceType.JalmebexHome || ApplicationLogic.IsInternetConnected)
 				{
 					Description.RentalStatus = new TonometerDescription.RentalMode(((string)res.Data["rentalMode"]).Equals("ON") ? true : false, rentalDT);
 				}
@@ -141,7 +141,7 @@ namespace Jalmebex.ViewModels {
 			}
 
 			// Same rule as rental mode: a HOME model without internet keeps its old hide status.
-			if (Description.Model != DeviceType.JalmeBexHOME || ApplicationLogic.IsInternetConnected)
+			if (Description.Model != DeviceType.JalmebexHome || ApplicationLogic.IsInternetConnected)
 			{
 				Description.HideStatus = ((string)res.Data["hideMode"]).Equals("ON") ? true : false;
 			}
@@ -185,7 +185,7 @@ namespace Jalmebex.ViewModels {
 
 			DeviceType TonometerModel = (DeviceType)res.Data["model"];
 			// If disposable pen samples were read before the appset, they should be discarded.
-			if (ConnectionType == Connections.ConnectionType.USB0 && TonometerModel == DeviceType.JalmeBexDisposablePen) {
+			if (ConnectionType == Connections.ConnectionType.USB && TonometerModel == DeviceType.JalmeBexDisposablePen) {
 				Description.Serial = null;
 				_controller = null;
 				OnPropertyChanged("Description");
@@ -225,7 +225,7 @@ namespace Jalmebex.ViewModels {
 
 				// The PRO model is given an explicit format that includes the UTC offset. Other
 				// models get null as the format.
-				if (Description.Model == DeviceType.JalmeBexPRO) {
+				if (Description.Model == DeviceType.JalmebexPro) {
 					_controller.SetDeviceDateTime(now.DateTime, "yyyy'-'MM'-'ddTHH':'mm':'sszzz");
 				} else {
 					_controller.SetDeviceDateTime(now.DateTime, null);

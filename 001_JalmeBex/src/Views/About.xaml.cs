@@ -9,7 +9,6 @@ using System.Windows.Navigation;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Globalization;
-using jalmeBex_EXPORT.Model;
 using Jalmebex.Connections;
 
 namespace Jalmebex.Views

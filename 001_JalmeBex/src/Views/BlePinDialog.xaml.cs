@@ -150,7 +150,7 @@ namespace Jalmebex.Views
             _pairingTimer?.Set();
             // A Windows pairing failure is always shown as critical, even when no result was
             // awaited.
-            if (error == ConnectionError.WindowsPairingFailed)
+            if (error == ConnectionError.ERROR_CRITICAL_PAIRING_FAILED)
             {
                 State = PairingDialogState.RESULT_CRITICAL;
                 return;
@@ -160,7 +160,7 @@ namespace Jalmebex.Views
             if (State != PairingDialogState.WAITING_RESULT)
                 return;
 
-            bool noError = (error == ConnectionError.NoError);
+            bool noError = (error == ConnectionError.NO_ERROR);
             State = noError ? PairingDialogState.RESULT_DONE : PairingDialogState.RESULT_ERROR;
             // The result stays visible for 3 s before the dialog closes. DialogResult must be set
             // on the UI thread, and only works when the dialog was opened with ShowDialog.

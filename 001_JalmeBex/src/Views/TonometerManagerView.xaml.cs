@@ -28,7 +28,7 @@ namespace Jalmebex.Views
         /// selected". Its state marks it as paired and not connected.
         /// </summary>
         private readonly DeviceListItem DEFAULT_SELECTION = new DeviceListItem(LocalizedResources.SelectBleDevice, null, default(ConnectionType), new Dictionary<string, bool> { { "connected", false }, { "paired", true } }, null);
-        private ConnectionManager.PinProvider _pinCollector;
+        private PinProvider _pinCollector;
         private DeviceListItem _previouslySelectedTonometer;
         private DeviceListItem _selectedTonometer;
         private ConnectionProvider _connectionProvider;
@@ -192,11 +192,11 @@ namespace Jalmebex.Views
             if (UwpSupported)
             {
                 // The UWP listener is used only when UwpSupported is set. DIO is always used.
-                _connectionProvider = new ConnectionProvider(new[] { ConnectionType.UWP, ConnectionType.DIO });
+                _connectionProvider = new ConnectionProvider(new[] { ConnectionType.BLE, ConnectionType.USB });
             }
             else
             {
-                _connectionProvider = new ConnectionProvider(new[] { ConnectionType.DIO });
+                _connectionProvider = new ConnectionProvider(new[] { ConnectionType.USB });
             }
 
             // The placeholder must be in the list before the provider starts, so later inserts at
@@ -273,9 +273,9 @@ namespace Jalmebex.Views
             Task.Run(new Action(() =>
             {
                 ChangeTonometerStatus(item, TonometerStatus.TONOMETER_DISCONNECTED);
-                item.AddRequest(Connection.ConnectionRequestCode.REMOVE);
-                _connectionProvider.Request(Connection.ConnectionRequestCode.REMOVE, item.Id);
-                item.RemoveRequest(Connection.ConnectionRequestCode.REMOVE);
+                item.AddRequest(ConnectionRequestCode.DISCONNECT);
+                _connectionProvider.Request(ConnectionRequestCode.DISCONNECT, item.Id);
+                item.RemoveRequest(ConnectionRequestCode.DISCONNECT);
             }));
         }
         /// <summary>
@@ -287,49 +287,49 @@ namespace Jalmebex.Views
         {
             Task.Run(new Action(() =>
             {
-                ConnectionError result = ConnectionError.SUCCESS;
+                ConnectionError result = ConnectionError.NO_ERROR;
                 if (!item.IsConnectionInitialized)
                 {
-                    item.AddRequest(Connection.ConnectionRequestCode.PAIR);
+                    item.AddRequest(ConnectionRequestCode.PAIR_BLE);
                     ChangeTonometerStatus(item, TonometerStatus.TONOMETER_PAIRING);
-                    _pinCollector = new ConnectionManager.PinProvider();
-                    result = _connectionProvider.Request(Connection.ConnectionRequestCode.PAIR, item.Id, _pinCollector);
+                    _pinCollector = new PinProvider();
+                    result = _connectionProvider.Request(ConnectionRequestCode.PAIR_BLE, item.Id, _pinCollector);
                     // PairingEnded is called only if a PIN dialog has ever been created.
                     _pairingWindow?.PairingEnded(result);
-                    item.RemoveRequest(Connection.ConnectionRequestCode.PAIR);
+                    item.RemoveRequest(ConnectionRequestCode.PAIR_BLE);
                     Task.Delay(2000).Wait();
                 }
 
 
-                bool shouldChangeStatus = result == ConnectionError.SUCCESS;
-                if (result == ConnectionError.SUCCESS)
+                bool shouldChangeStatus = result == ConnectionError.NO_ERROR;
+                if (result == ConnectionError.NO_ERROR)
                 {
-                    item.AddRequest(Connection.ConnectionRequestCode.ADD);
+                    item.AddRequest(ConnectionRequestCode.CONNECT);
                     ChangeTonometerStatus(item, TonometerStatus.TONOMETER_CONNECTING);
 
-                    result = _connectionProvider.Request(Connection.ConnectionRequestCode.ADD, item.Id);
+                    result = _connectionProvider.Request(ConnectionRequestCode.CONNECT, item.Id);
                 }
 
-                if (result == ConnectionError.SUCCESS)
+                if (result == ConnectionError.NO_ERROR)
                 {
                     if (!item.Controller.Initialized)
                     {
-                        // DIO connections are initialized with the UART specification and all
-                        // others with BLE.
-                        if (!item.Controller.TryInitialize(_factory, item.ConnectionType == ConnectionType.DIO ? Specification.UART : Specification.BLE))
+                        // USB connections are initialized with specification S1 and all
+                        // others with S2.
+                        if (!item.Controller.TryInitialize(_factory, item.ConnectionType == ConnectionType.USB ? Specification.S1 : Specification.S2))
                         {
-                            result = ConnectionError.TONOMETER_ERROR;
+                            result = ConnectionError.ERROR_INITIALIZATION_FAILED;
                         }
                     }
                 }
 
                 // The final status is written only when RemoveRequest(ADD) returns true. A
                 // TONOMETER_ERROR from controller setup leaves the status at TONOMETER_CONNECTING.
-                if (shouldChangeStatus && item.RemoveRequest(Connection.ConnectionRequestCode.ADD))
+                if (shouldChangeStatus && item.RemoveRequest(ConnectionRequestCode.CONNECT))
                 {
-                    if (result != ConnectionError.TONOMETER_ERROR)
+                    if (result != ConnectionError.ERROR_INITIALIZATION_FAILED)
                     {
-                        ChangeTonometerStatus(item, result == ConnectionError.SUCCESS ? TonometerStatus.TONOMETER_CONNECTED : TonometerStatus.TONOMETER_DISCONNECTED);
+                        ChangeTonometerStatus(item, result == ConnectionError.NO_ERROR ? TonometerStatus.TONOMETER_CONNECTED : TonometerStatus.TONOMETER_DISCONNECTED);
                     }
                 }
             }));
@@ -338,11 +338,11 @@ namespace Jalmebex.Views
         {
             Task.Run(new Action(() =>
             {
-                item.AddRequest(Connection.ConnectionRequestCode.UNPAIR);
+                item.AddRequest(ConnectionRequestCode.UNPAIR_BLE);
                 ChangeTonometerStatus(item, TonometerStatus.TONOMETER_UNPAIRING);
-                _connectionProvider.Request(Connection.ConnectionRequestCode.UNPAIR, item.Id);
+                _connectionProvider.Request(ConnectionRequestCode.UNPAIR_BLE, item.Id);
                 // UNPAIRED is written only when RemoveRequest(UNPAIR) returns true.
-                if (item.RemoveRequest(Connection.ConnectionRequestCode.UNPAIR))
+                if (item.RemoveRequest(ConnectionRequestCode.UNPAIR_BLE))
                 {
                     ChangeTonometerStatus(item, TonometerStatus.TONOMETER_UNPAIRED);
                 }
@@ -408,7 +408,7 @@ namespace Jalmebex.Views
                     }
                     switch (description.Type)
                     {
-                        case ConnectionType.DIO:
+                        case ConnectionType.USB:
                             {
                                 DeviceListItem device = new DeviceListItem(LocalizedResources.SelectBleDevice, description.Id, description.Type, state, new TonometerController(connection, description.Type));
                                 device.PropertyChanged += TonometerPropertyChanged;
@@ -419,7 +419,7 @@ namespace Jalmebex.Views
                                 SelectedTonometer = device;
                             }
                             break;
-                        case ConnectionType.UWP:
+                        case ConnectionType.BLE:
                             {
                                 // Only one substitution is applied, and a name containing "TA031"
                                 // takes precedence.
@@ -544,7 +544,7 @@ namespace Jalmebex.Views
             {
                 // Only the UWP listener drives the Bluetooth flags. Any UWP interface event passes
                 // the adapter MAC on and drops a UWP selection to the placeholder.
-                if ((sender as IInterfaceListener).InterfaceType == ConnectionType.UWP)
+                if ((sender as IInterfaceListener).InterfaceType == ConnectionType.BLE)
                 {
                     BtEnabledOnWindows = (sender as IInterfaceListener).InterfaceEnabled;
                     BleAdapterFound = (sender as IInterfaceListener).InterfaceExists;
@@ -552,7 +552,7 @@ namespace Jalmebex.Views
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         ((MainWindow)Application.Current.MainWindow).ApplicationLogic.StateMachine.BleMacAddress = mac;
-                        if (SelectedTonometer != null && SelectedTonometer.ConnectionType == ConnectionType.UWP)
+                        if (SelectedTonometer != null && SelectedTonometer.ConnectionType == ConnectionType.BLE)
                         {
                             SelectedTonometer = DEFAULT_SELECTION;
                         }
@@ -569,7 +569,7 @@ namespace Jalmebex.Views
                 SelectedTonometer = DEFAULT_SELECTION;
                 return;
             }
-            IsUsbDeviceConnected = SelectedTonometer.ConnectionType == ConnectionType.DIO;
+            IsUsbDeviceConnected = SelectedTonometer.ConnectionType == ConnectionType.USB;
             // The previous real device is disconnected before the new one is connected. The
             // placeholder is never disconnected or connected.
             if (_previouslySelectedTonometer != null && _previouslySelectedTonometer != DEFAULT_SELECTION)
