@@ -3,15 +3,15 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-if [ -f stubs/ptyserial/ptyserial.c ]; then
-  gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
-fi
+gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
 # The wininet stand-in, found by Mono for DllImport("wininet.dll") as libwininet.so.
 gcc -shared -fPIC -O2 -o stubs/wininet/libwininet.so stubs/wininet/wininet.c
 export LD_LIBRARY_PATH="$PWD/stubs/wininet${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 dotnet build Jalmebex.slnx -c Release -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# The pty shim lets Mono's SerialPort open the simulated tonometer's pty.
+export LD_PRELOAD="$PWD/stubs/ptyserial/libptyserial.so"
 out=$(mktemp)
 status=0
 xvfb-run -a mono "$runner" tests/*/bin/Release/net48/*.Tests.dll -parallel none | tee "$out" || status=$?
