@@ -98,7 +98,7 @@ namespace Jalmebex
 
                 // The setting stores an empty culture for this key and the key itself for every
                 // other language.
-                if (this._selectedKeyVal.Key == "en_US")
+                if (this._selectedKeyVal.Key == "en-US")
                 {
                     global::Jalmebex.Properties.jalmeBexLink.Default.Culture = "";
                 }
@@ -231,7 +231,7 @@ namespace Jalmebex
             ApplicationLogic.RequestDeactivation += RequestDeactivationHandler;
             StartKickStarter("jalmeBex Export Background");
             InitializeComponent();
-
+            tonometerManagerView.PropertyChanged += OnTonometerManagerPropertyChanged;
 
 
             Logger.Info("Loading resources..");

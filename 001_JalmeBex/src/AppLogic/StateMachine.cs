@@ -32,12 +32,17 @@ namespace Jalmebex.AppLogic
         /// </summary>
         public int Progress { get => _progress; set { _progress = value; OnPropertyChanged("Progress"); } }
 
-        public Backend Backend { get => _backend; set { _backend = value; OnPropertyChanged("Backend"); OnPropertyChanged("Clinic"); } }
+        public Backend Backend { get => _backend; set { _backend = value; OnPropertyChanged("Backend"); OnPropertyChanged("Clinic"); OnPropertyChanged("LoginUrl"); } }
 
         /// <summary>
         /// Clinic of the backend, empty when none is known.
         /// </summary>
         public string Clinic => Backend.clinicName ?? "";
+
+        /// <summary>
+        /// Login page of the backend's clinic.
+        /// </summary>
+        public string LoginUrl => Backend.loginUrl;
 
         /// <summary>
         /// Updates offered by the cloud; null when none is known.

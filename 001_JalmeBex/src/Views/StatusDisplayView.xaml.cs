@@ -26,6 +26,11 @@ namespace Jalmebex.Views
         /// after the Viewing one, and the later trigger wins.
         /// </summary>
         public static readonly DependencyProperty UwpSupportedProperty = DependencyProperty.Register("UwpSupported", typeof(bool), typeof(StatusDisplayView));
+        /// <summary>
+        /// Shown between the status rows and the posting prompt. The control's own Content is the
+        /// layout itself, so the hosted view is given here instead.
+        /// </summary>
+        public static readonly DependencyProperty InnerContentProperty = DependencyProperty.Register("InnerContent", typeof(object), typeof(StatusDisplayView));
 
         /// <summary>
         /// These events bubble, so an ancestor must handle them. This view itself never copies,
@@ -108,6 +113,12 @@ namespace Jalmebex.Views
         {
             get => (bool)GetValue(UwpSupportedProperty);
             set => SetValue(UwpSupportedProperty, value);
+        }
+
+        public object InnerContent
+        {
+            get => GetValue(InnerContentProperty);
+            set => SetValue(InnerContentProperty, value);
         }
 
         /// <summary>
