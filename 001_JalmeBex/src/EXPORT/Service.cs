@@ -176,7 +176,7 @@ namespace Jalmebex.EXPORT
 
         private readonly HttpClient deviceRegistry = new HttpClient
         {
-            BaseAddress = new Uri("https://deviceregistry.example/rest/"),
+            BaseAddress = new Uri(Jalmebex.Properties.jalmeBexLink.Default.DeviceRegistryUrl),
             Timeout = TimeSpan.FromMilliseconds(timeout)
         };
         /// <summary>

@@ -67,5 +67,12 @@ namespace Jalmebex.Properties
         [UserScopedSetting]
         [DefaultSettingValue("")]
         public string LocalBackEndClinicName { get => (string)this["LocalBackEndClinicName"]; set => this["LocalBackEndClinicName"] = value; }
+
+        /// <summary>
+        /// Address of the device registry that names each registered serial's cloud backend.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://deviceregistry.example/rest/")]
+        public string DeviceRegistryUrl { get => (string)this["DeviceRegistryUrl"]; set => this["DeviceRegistryUrl"] = value; }
     }
 }
