@@ -13,7 +13,7 @@ namespace Jalmebex.Views
         }
         /// <summary>
         /// Both row templates bind this control-level value rather than a per-item one, so every
-        /// row shows the same device label. The converter receives Unknown until this is set.
+        /// row shows the same device label. The converter receives None until this is set.
         /// </summary>
         public static readonly DependencyProperty DeviceTypeProperty = DependencyProperty.Register("DeviceType", typeof(Jalmebex.Domain.DeviceType), typeof(MeasurementsTable), new PropertyMetadata(Jalmebex.Domain.DeviceType.None));
         public Jalmebex.Domain.DeviceType DeviceType

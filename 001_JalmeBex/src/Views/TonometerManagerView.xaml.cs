@@ -191,7 +191,7 @@ namespace Jalmebex.Views
         {
             if (UwpSupported)
             {
-                // The UWP listener is used only when UwpSupported is set. DIO is always used.
+                // The UWP listener is used only when UwpSupported is set. USB is always used.
                 _connectionProvider = new ConnectionProvider(new[] { ConnectionType.BLE, ConnectionType.USB });
             }
             else
@@ -268,7 +268,7 @@ namespace Jalmebex.Views
         private void DisconnectTonometer(DeviceListItem item)
         {
             // This runs on a worker because Request can block. The status is set before the
-            // request, and the REMOVE request is recorded on the item for the duration of the
+            // request, and the DISCONNECT request is recorded on the item for the duration of the
             // call.
             Task.Run(new Action(() =>
             {
@@ -324,7 +324,7 @@ namespace Jalmebex.Views
                 }
 
                 // The final status is written only when RemoveRequest(ADD) returns true. A
-                // TONOMETER_ERROR from controller setup leaves the status at TONOMETER_CONNECTING.
+                // ERROR_INITIALIZATION_FAILED from controller setup leaves the status at TONOMETER_CONNECTING.
                 if (shouldChangeStatus && item.RemoveRequest(ConnectionRequestCode.CONNECT))
                 {
                     if (result != ConnectionError.ERROR_INITIALIZATION_FAILED)
@@ -412,7 +412,7 @@ namespace Jalmebex.Views
                             {
                                 DeviceListItem device = new DeviceListItem(LocalizedResources.SelectBleDevice, description.Id, description.Type, state, new TonometerController(connection, description.Type));
                                 device.PropertyChanged += TonometerPropertyChanged;
-                                // Inserting at 1 keeps the placeholder first. A new DIO device
+                                // Inserting at 1 keeps the placeholder first. A new USB device
                                 // closes any open PIN dialog and becomes the selection.
                                 Tonometers.Insert(1, device);
                                 _pairingWindow?.Close();
