@@ -85,13 +85,21 @@ namespace Jalmebex.Stubs
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                try { Answer(context.Request, context.Response); }
-                catch (Exception e)
+                try
                 {
-                    Console.Error.WriteLine(e);
-                    context.Response.StatusCode = 400;
+                    try { Answer(context.Request, context.Response); }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine(e);
+                        context.Response.StatusCode = 400;
+                    }
+                    context.Response.Close();
                 }
-                context.Response.Close();
+                catch (ObjectDisposedException)
+                {
+                    // Stopped while answering: the response is gone with the listener.
+                    return;
+                }
             }
         }
 
