@@ -184,7 +184,8 @@ namespace JalmeBexExport.Tests.EndToEnd
             var container = MeasurementsContainer.Parser.ParseFrom(File.ReadAllBytes(bodies.Last()));
             Assert.Equal(serial, container.DeviceInfo.SerialNum);
             Assert.Equal(new[] { "Left 17", "Right 15.5" }, container.Measurements.Select(m => m.Eye + " " + m.Iop));
-            Assert.Empty(description.UnPostedMeasurements);
+            // PostMeasurements marks them posted right after it sets the state.
+            Until(() => description.UnPostedMeasurements.Count == 0);
             Until(() => logic.StateMachine.SwUpdates != null);
             Assert.Equal("0200", logic.StateMachine.SwUpdates.JalmebexProUpdate.newVersionNumber);
         }
