@@ -149,6 +149,9 @@ namespace Jalmebex
             {
                 // Notify other instance so it could bring itself to foreground.
                 eventWaitHandle.Set();
+                // End this copy before WPF opens its StartupUri window.
+                StartupUri = null;
+                Shutdown();
             }
         }
 

@@ -122,8 +122,8 @@ namespace Jalmebex.Views
         }
 
         /// <summary>
-        /// These are assigned once in the constructor and raise no change notification. A binding
-        /// that has already read one will not see a later replacement.
+        /// These are assigned once in the constructor, before InitializeComponent, as they raise no
+        /// change notification and the XAML's bindings read them while it runs.
         /// </summary>
         public System.Windows.Input.ICommand CopySerialCommand { get; set; }
         public System.Windows.Input.ICommand PostMeasurementsCommand { get; set; }
@@ -133,15 +133,15 @@ namespace Jalmebex.Views
         public StatusDisplayView()
         {
 
-            InitializeComponent();
-            // Replaces any inherited DataContext for everything inside this control.
-            DataContext = this;
             // Each command ignores its parameter and only raises the matching routed event from
             // this control.
             CopySerialCommand = new ViewModels.DelegateCommand<object>(o => { RaiseEvent(new RoutedEventArgs(CopySerialEvent)); });
             PostMeasurementsCommand = new ViewModels.DelegateCommand<object>(o => { RaiseEvent(new RoutedEventArgs(PostMeasurementsEvent)); });
             OpenClinicCommand = new ViewModels.DelegateCommand<object>(o => { RaiseEvent(new RoutedEventArgs(OpenClinicEvent)); });
             UnpairCommand = new ViewModels.DelegateCommand<object>(o => { RaiseEvent(new RoutedEventArgs(UnpairDeviceEvent)); });
+            InitializeComponent();
+            // Replaces any inherited DataContext for everything inside this control.
+            DataContext = this;
         }
     }
 }
