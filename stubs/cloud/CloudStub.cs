@@ -58,6 +58,9 @@ namespace Jalmebex.Stubs
         /// <summary>The device registry address for the program's setting.</summary>
         public string RegistryUrl => "http://127.0.0.1:" + Port + "/rest/";
 
+        /// <summary>Whether a device's last notice was DEVICE_ATTACHED, so that its DEVICE_DETACHED may still be on its way.</summary>
+        public bool AnyAttached => devices.Values.Any(d => d.attached != null && !(d.detached >= d.attached));
+
         public void Start()
         {
             listener.Start();

@@ -44,6 +44,9 @@ namespace JalmeBexExport.Tests.EndToEnd
         public void Dispose()
         {
             jalmeBexLink.Default.DeviceRegistryUrl = _registry;
+            // StopExecuting sends the detach notice without waiting, and Mono's HttpListener ends the
+            // process when it is closed while a request is being read.
+            Assert.True(SpinWait.SpinUntil(() => !_cloud.AnyAttached, TimeSpan.FromSeconds(20)));
             _cloud.Stop();
             File.Delete(_devices);
             Directory.Delete(Bodies, true);
