@@ -46,7 +46,7 @@ namespace JalmeBexExport.Tests.EndToEnd
             jalmeBexLink.Default.DeviceRegistryUrl = _registry;
             // StopExecuting sends the detach notice without waiting, and Mono's HttpListener ends the
             // process when it is closed while a request is being read.
-            Assert.True(SpinWait.SpinUntil(() => !_cloud.AnyAttached, TimeSpan.FromSeconds(20)));
+            ApplicationLogicTests.Until(() => !_cloud.AnyAttached);
             _cloud.Stop();
             File.Delete(_devices);
             Directory.Delete(Bodies, true);
@@ -108,7 +108,7 @@ namespace JalmeBexExport.Tests.EndToEnd
             return _logic;
         }
 
-        private static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done)
         {
             Assert.True(SpinWait.SpinUntil(done, Timeout));
         }
