@@ -27,6 +27,9 @@ namespace Jalmebex.Tests.Commands
 
             Assert.Equal(new byte[] { (byte)'#', 18, 0, 0, 0x55, 0x55 }, new List<byte>(frame).GetRange(0, 6).ToArray());
             Assert.Equal("READ_MEAS=3;", Encoding.ASCII.GetString(frame, 6, frame.Length - 6));
+            command.Add(ParamS2.END, new string('1', 236));
+            frame = command.MakeSendBuffer();
+            Assert.Equal(frame.Length, frame[1] | frame[2] << 8);
         }
 
         [Fact]
@@ -54,6 +57,9 @@ namespace Jalmebex.Tests.Commands
                 CommandSpec2.FromBytes(Frame(Flag.CTRL_STATUS, ""), Flag.CTRL_STATUS | Flag.NACK_ACK).ErrorCode);
             Assert.Equal(CommandErrorCode.NO_ERROR,
                 CommandSpec2.FromBytes(Frame(Flag.CTRL_STATUS | Flag.NACK_ACK, ""), Flag.CTRL_STATUS | Flag.NACK_ACK).ErrorCode);
+            var twoAcked = new List<byte>(Frame(Flag.CTRL_STATUS | Flag.NACK_ACK | Flag.PARTIAL, "A=1;"));
+            twoAcked.AddRange(Frame(Flag.CTRL_STATUS | Flag.NACK_ACK, "B=2;"));
+            Assert.Equal(CommandErrorCode.NO_ERROR, CommandSpec2.FromBytes(twoAcked.ToArray(), Flag.CTRL_STATUS | Flag.NACK_ACK).ErrorCode);
         }
 
         [Theory]

@@ -92,11 +92,13 @@ namespace Jalmebex.Tests.Tonometer
         [Theory]
         [InlineData(Specification.S1)]
         [InlineData(Specification.S2)]
-        public void ReadingStopsAtTheLimitTime(Specification spec)
+        public void ReadingStopsAtTheLimitTimeOrTheCount(Specification spec)
         {
             var result = Connect(spec).GetMeasurementsUntil(_data.Readings[1].Time, -1);
 
             Assert.Equal(new[] { 21.5f }, result.Data.Select(m => m.Pressure));
+            Assert.Equal(new[] { 21.5f, 17f }, Connect(spec).GetMeasurementsUntil(_data.Readings[0].Time.AddHours(1), -1).Data.Select(m => m.Pressure));
+            Assert.Equal(new[] { 21.5f }, Connect(spec).GetMeasurementsUntil(DateTimeOffset.MinValue, 1).Data.Select(m => m.Pressure));
         }
 
         [Theory]

@@ -131,14 +131,8 @@ namespace Jalmebex.Commands.Specification1
 
         private TonometerMeasurement GetNextMeasurement(IConnectionIO writer, out bool end, ref CommandErrorCode error)
         {
-            // flush...
+            // Each 'M' answers the next stored measurement.
             var resp = writer.SendDataAndWaitResponse(new CommandSpec1((byte)'M').MakeSendBuffer());
-
-            // without this initial read, the last measured value won't arrive! (why?) returns wrong measurement
-            writer.SendDataAndWaitResponse(new CommandSpec1((byte)'M').MakeSendBuffer());
-
-            writer.SendDataAndWaitResponse(new CommandSpec1((byte)'M').MakeSendBuffer());
-            writer.SendDataAndWaitResponse(new CommandSpec1((byte)'M').MakeSendBuffer());
 
             var parsed = CommandSpec1.FromBytes(resp, ParamS1.DT, ParamS1.StdL, ParamS1.IOP, ParamS1.Eye, ParamS1.Mode);
 
@@ -295,9 +289,9 @@ namespace Jalmebex.Commands.Specification1
 
                 for (int i = 0; i < list.Count; i++)
                 {
-                    // Stops only when a time equals the limit exactly and the count condition also
-                    // holds; otherwise the whole newest-first list is returned.
-                    if (DateTimeOffset.Compare(list[i].MeasurementTime, limit) == 0 && (maxCnt <= 0 || i >= maxCnt)) break;
+                    // Stops at the first measurement not newer than the limit, or after maxCnt
+                    // measurements when maxCnt is above zero.
+                    if (DateTimeOffset.Compare(list[i].MeasurementTime, limit) <= 0 || (maxCnt > 0 && i >= maxCnt)) break;
 
                     measurements.Add(list[i]);
                 }

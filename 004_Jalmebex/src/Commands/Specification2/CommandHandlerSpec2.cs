@@ -337,9 +337,9 @@ namespace Jalmebex.Commands.Specification2
 					return new CommandExecutionResult<List<TonometerMeasurement>>(new List<TonometerMeasurement>(), CommandErrorCode.MISSING_DATA_ERROR);
 				}
 				if (end) break;
-				// Stops at the first measurement whose time equals limit exactly; that measurement
-				// is not included.
-				if (m != null && DateTimeOffset.Compare(m.MeasurementTime, limit) == 0)
+				// Stops at the first measurement not newer than limit; that measurement is not
+				// included.
+				if (m != null && DateTimeOffset.Compare(m.MeasurementTime, limit) <= 0)
 					break;
 				// A maxCnt of zero or less means no count limit.
 				if (maxCnt > 0 && meas.Count >= maxCnt) break;

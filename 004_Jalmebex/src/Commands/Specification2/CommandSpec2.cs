@@ -54,9 +54,9 @@ namespace Jalmebex.Commands.Specification2
 				{
 					return new CommandSpec2(CommandErrorCode.PACKET_HEADER_FLAGS_ERROR);
 				}
-				// A non-zero hint must equal the frame flags exactly, not merely be contained in
-				// them.
-				if (fHints != 0 && flags.Flags != (byte) fHints)
+				// A non-zero hint must be contained in the frame flags; PARTIAL and other flags may
+				// be set beside it.
+				if (fHints != 0 && !flags[fHints])
 				{
 					return new CommandSpec2(CommandErrorCode.PACKET_HEADER_FLAGS_ERROR);
 				}
@@ -118,11 +118,10 @@ namespace Jalmebex.Commands.Specification2
 		// FLAGS : Flag indicator, 1 byte
 		protected override byte[] GenerateHeader(byte[] payload)
 		{
-			// The length byte is 4 plus the payload, which already includes the command id; the
-			// high byte is always 0, so lengths above 255 wrap.
+			// The length is 4 plus the payload, which already includes the command id, LSB first.
 			var packetLength = _flags[Flag.CRC]
-				? new[] {(byte) (4 + payload.Length + 2), (byte) 0}
-				: new[] {(byte) (4 + payload.Length), (byte) 0};
+				? new[] {(byte) (4 + payload.Length + 2), (byte) ((4 + payload.Length + 2) >> 8)}
+				: new[] {(byte) (4 + payload.Length), (byte) ((4 + payload.Length) >> 8)};
 			byte startOfTransmission = (byte) '#';
 			var flags = _flags.Flags;
 			return new[] {startOfTransmission, packetLength[0], packetLength[1], flags};
