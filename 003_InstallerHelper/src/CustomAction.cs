@@ -40,8 +40,8 @@ namespace InstallerHelper
             //Call the Installer.Install method.
             base.Install(savedState);
 
-            // Any failure here, such as a missing config file or malformed XML, is swallowed, and
-            // the installation continues without these changes.
+            // Any failure here, such as a missing config file or malformed XML, is written to the
+            // install log, and the installation continues without these changes.
             try
             {
                 //Read the 'LocalMode' custom parameter from the Setup command line.
@@ -83,8 +83,9 @@ namespace InstallerHelper
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Context.LogMessage(e.Message);
             }
         }
 
@@ -100,14 +101,14 @@ namespace InstallerHelper
             var process = System.Diagnostics.Process.GetProcessesByName("jalmeBex Export Background");
             if (process.Length != 0)
             {
-                try
+                foreach (var item in process)
                 {
-                    foreach (var item in process)
+                    try
                     {
                         item.Kill();
                     }
+                    catch (Exception) { }
                 }
-                catch (Exception) { }
             }
         }
 
