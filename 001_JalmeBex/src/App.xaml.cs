@@ -22,11 +22,11 @@ namespace Jalmebex
         public static string UniqueMutexName = "JalmebexExportInstance";
         private EventWaitHandle eventWaitHandle; 
         private Mutex mutex;
+        private bool isOwned;
         public List<string> supportedUICultures;
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            bool isOwned = false;
             // AutoReset means each Set from a second copy wakes the listener below exactly once.
             eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, UniqueEventName);
 
@@ -55,7 +55,9 @@ namespace Jalmebex
                         + " cannot be started.\n\n Try running "
                         + jalmeBexLink.Default.Application + " installer again."           
                         , jalmeBexLink.Default.Application, MessageBoxButton.OK, MessageBoxImage.Error);
+                    StartupUri = null;
                     this.Shutdown();
+                    return;
                 }
 
                 Logger.Info("----------------------");
@@ -165,6 +167,9 @@ namespace Jalmebex
         protected override void OnExit(ExitEventArgs e)
         {
             Logger.Info("Exiting application");
+            // Released by the copy that owns it, so a copy waiting for it does not find it abandoned.
+            if (isOwned)
+                mutex.ReleaseMutex();
             base.OnExit(e);
             Logger.Info($"Application exited: status {e.ApplicationExitCode}");
         }

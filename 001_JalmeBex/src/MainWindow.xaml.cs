@@ -674,8 +674,9 @@ namespace Jalmebex
             Task.Run(() =>
             {
                 ApplicationLogic.StateMachine.PropertyChanged += StateMachine_PropertyChanged;
-                _stateChangeEvent = new ManualResetEvent(false);
-                Task waitingState = new Task(() => { _stateChangeEvent.WaitOne(); });
+                // The task waits on this call's own event, which a later call cannot replace.
+                var stateChangeEvent = _stateChangeEvent = new ManualResetEvent(false);
+                Task waitingState = new Task(() => { stateChangeEvent.WaitOne(); });
                 waitingState.Start();
                 Task.WaitAny(Task.Delay(5000), waitingState);
                 // The handler is detached before the event is set, so a later State change cannot
@@ -687,7 +688,7 @@ namespace Jalmebex
                 {
                     return;
                 }
-                _stateChangeEvent.Set();
+                stateChangeEvent.Set();
                 if (ApplicationLogic.StateMachine.State == State.DeviceDisconnected ||
                     ApplicationLogic.StateMachine.State == State.TonometerUnpaired)
                 {

@@ -144,7 +144,7 @@ namespace Jalmebex.Stubs
                 case "GET /rest/v2/jwt/softwareupdates":
                     if (!devices.TryGetValue(serial ?? "", out device))
                     {
-                        Json(response, 404, new { field = "machineSerialNumber", message = "not registered" });
+                        Json(response, 404, new { state = "ERROR", messages = new { errors = new[] { new { field = "machineSerialNumber", message = "not registered" } } } });
                         return;
                     }
                     Json(response, 200, new

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace JalmeBexExport.Tests
 {
-    public class CloudConnectorTests
+    public class CloudConnectorTests : IClassFixture<EndToEnd.CloudFixture>
     {
         private static readonly DateTimeOffset DeviceTime = new DateTimeOffset(2024, 3, 1, 10, 20, 30, TimeSpan.FromMinutes(330));
         private static readonly DateTimeOffset ReadingTime = new DateTimeOffset(2024, 2, 29, 9, 5, 0, TimeSpan.FromMinutes(-210));
@@ -80,6 +80,21 @@ namespace JalmeBexExport.Tests
             Assert.Equal(Measurement.Types.Mode.Unknown, second.Mode);
             Assert.Equal("", second.AdditionalMetadata.PatientId);
             Assert.Empty(second.AdditionalMetadata.IntermediateResults);
+        }
+
+        /// <summary>
+        /// The registry (the cloud stand-in) answers a serial it does not know with its error
+        /// envelope.
+        /// </summary>
+        [Fact]
+        public void AnUpdatesErrorIsTakenFromTheRegistrysEnvelope()
+        {
+            var cloud = new CloudConnector();
+            cloud.LoginAsync("1234AB109", 1).Wait();
+
+            var error = cloud.GetUpdatesAsync("1234AB109", "0123", DeviceType.JalmebexPro).Result.error;
+
+            Assert.Equal("machineSerialNumber: not registered", error.field + ": " + error.message);
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Jalmebex.Commands;
 using Jalmebex.Connections;
@@ -114,6 +115,22 @@ namespace JalmeBexExport.Tests
 
             Assert.Equal(new[] { 16f, 14f }, device.Description.AllMeasurements.Select(m => m.Pressure));
             Assert.Equal(start.AddMinutes(1), device.Description.LastReadTimeStamp);
+        }
+
+        [Fact]
+        public void AnInactiveDeviceReportsDeactivationWhenItsTimeIsUpdated()
+        {
+            Assert.Equal(TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION, new TonometerDevice(null).UpdateTime());
+        }
+
+        [Fact]
+        public void AListItemTakesTheStateItIsUpdatedWith()
+        {
+            var item = new DeviceListItem("JalmeBex TA023", "BluetoothLE#1", ConnectionType.BLE, new Dictionary<string, bool> { { "connected", false }, { "paired", false } }, null);
+
+            item.UpdateInfo(new Dictionary<string, bool> { { "connected", true }, { "paired", true } });
+
+            Assert.Equal(new[] { true, true, true }, new[] { item.IsConnected, item.IsUnpairable, item.IsConnectionInitialized });
         }
     }
 }

@@ -59,12 +59,12 @@ namespace Jalmebex.AppLogic
             // Only one main routine runs at a time. The previous one is cancelled and waited for
             // before the new task is created.
             CancelRoutineAndWait();
+            // A fresh source for every run, because a cancelled CancellationTokenSource cannot be
+            // reset. It is made before the task, so a stop right after Start cancels this run.
+            _deactivationEvent = new CancellationTokenSource();
             _mainRoutine = new Task(() =>
             {
                 var tonometer = new TonometerDevice(controller);
-                // A fresh source for every run, because a cancelled CancellationTokenSource cannot
-                // be reset.
-                _deactivationEvent = new CancellationTokenSource();
                 StateMachine.ActivatedTonometer = tonometer;
 
                 Execute(tonometer, connectionType);
@@ -132,45 +132,47 @@ namespace Jalmebex.AppLogic
 
         /// <summary>
         /// One poll about every 5 seconds: 100 sleeps of 50 ms, with cancellation checked before
-        /// each. Any new reading resets the empty-poll counter. The next poll is a recursive call,
-        /// and the chain ends only by returning on cancellation or deactivation.
+        /// each. Any new reading resets the empty-poll counter. The polls run in a loop, which
+        /// ends only by returning on cancellation or deactivation.
         /// </summary>
         private void PollNewMeasurements(TonometerDevice tonometer)
         {
-            var error = tonometer.ReadMeasurements();
-            if (error == TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION) return;
-            if (error == TonometerError.TONOMETER_NO_NEW_MEASUREMENTS) _pollingCancellationCounter++;
-            else
+            while (true)
             {
-                _pollingCancellationCounter = 0;
-                
-                if (!Properties.jalmeBexLink.Default.LocalMode)
-                {
-                    _cloudConnector.FillMeasurementsToProtoBuffer(tonometer.Description.UnPostedMeasurements, tonometer.Description.Model);
-                    // notClear true keeps the measurements on the device after a polling upload.
-                    PostMeasurements(true);
-                }
+                var error = tonometer.ReadMeasurements();
+                if (error == TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION) return;
+                if (error == TonometerError.TONOMETER_NO_NEW_MEASUREMENTS) _pollingCancellationCounter++;
                 else
                 {
-                    StateMachine.State = State.MeasurementsLoaded;
+                    _pollingCancellationCounter = 0;
+                
+                    if (!Properties.jalmeBexLink.Default.LocalMode)
+                    {
+                        _cloudConnector.FillMeasurementsToProtoBuffer(tonometer.Description.UnPostedMeasurements, tonometer.Description.Model);
+                        // notClear true keeps the measurements on the device after a polling upload.
+                        PostMeasurements(true);
+                    }
+                    else
+                    {
+                        StateMachine.State = State.MeasurementsLoaded;
+                    }
                 }
-            }
-            // After 60 empty polls in a row deactivation is requested. The counter is not reset
-            // here, so every later empty poll raises the event again.
-            if (_pollingCancellationCounter >= 60)
-            {
-                RequestDeactivation?.Invoke(this, new EventArgs());
-            }
-            
-            for (var i = 0; i < 100; i++)
-            {
-                if (_deactivationEvent.IsCancellationRequested)
+                // After 60 empty polls in a row deactivation is requested. The counter is not reset
+                // here, so every later empty poll raises the event again.
+                if (_pollingCancellationCounter >= 60)
                 {
-                    return;
+                    RequestDeactivation?.Invoke(this, new EventArgs());
                 }
-                Thread.Sleep(50);
+            
+                for (var i = 0; i < 100; i++)
+                {
+                    if (_deactivationEvent.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    Thread.Sleep(50);
+                }
             }
-            PollNewMeasurements(tonometer);
         }
 
         /*

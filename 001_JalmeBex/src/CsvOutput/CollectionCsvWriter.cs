@@ -68,7 +68,7 @@ namespace Jalmebex.CsvOutput
 
                     // Start appending new lines to CSV file, which are measurements contained in the "objects" list
                     // If last existing line of file does not contain an empty line at the end, an empty line is added first
-                    if (!FileEndWithNewLine(file))
+                    if (serializedObjects.Count > 0 && !FileEndWithNewLine(file))
                     {
                         // The header from Write has no trailing newline, so without this prefix
                         // the first new line would be joined onto the last existing line.
@@ -95,8 +95,9 @@ namespace Jalmebex.CsvOutput
             }
             catch (Exception e)
             {
-                // Any exception, including one from Serialize or from file access, is reported as
-                // false and nothing is logged.
+                // Any exception, including one from Serialize or from file access, is logged and
+                // reported as false.
+                Logger.Error("Writing measurements to CSV failed", e, EventId.Application);
                 return false;
             }
         }

@@ -59,7 +59,7 @@ namespace Jalmebex.EXPORT
                 // stored as given.
                 if (!string.IsNullOrEmpty(value) && (value.Length > MAX_USER_MESSAGE_LENGTH))
                 {
-                    _userMessage = value.Substring(0, MAX_USER_MESSAGE_LENGTH - 1);
+                    _userMessage = value.Substring(0, MAX_USER_MESSAGE_LENGTH);
                 }
                 else
                 {
@@ -252,7 +252,10 @@ namespace Jalmebex.EXPORT
                     string responseString = await response.Content.ReadAsStringAsync();
                     Error updatesError = new Error();
 
-                    updatesError = Newtonsoft.Json.JsonConvert.DeserializeObject<Error>(responseString);
+                    // The registry wraps its errors in the envelope shown above Error; an empty body
+                    // leaves the empty Error.
+                    var envelope = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(responseString, new { messages = new { errors = new Error[0] } });
+                    updatesError = envelope?.messages?.errors?.FirstOrDefault() ?? updatesError;
                     System.Console.WriteLine($"Updates 2: Errors:\n\n{updatesError.ToString()}");
                     updatesResp.error = updatesError;
                 }
@@ -282,12 +285,13 @@ namespace Jalmebex.EXPORT
                     "\",\"serialNumber\":\"" + serial +
                     "\",\"timestamp\":\"" + _now.ToString("yyyy'-'MM'-'ddTHH':'mm':'ss'.'fffZ") + "\"}";
 
+                HttpClient cloudBackend = null;
                 try
                 {
                     Logger.Info("Inform device connection status to cloud backend", Jalmebex.EventId.Service);
                     // A new client per call takes the current CloudBackend URL and token, and it
-                    // is disposed after the post.
-                    HttpClient cloudBackend = new HttpClient
+                    // is disposed when the call ends, also when the post fails.
+                    cloudBackend = new HttpClient
                     {
                         BaseAddress = new Uri(CloudBackend.apiUrl),
                         Timeout = TimeSpan.FromMilliseconds(timeout)
@@ -307,7 +311,6 @@ namespace Jalmebex.EXPORT
                         settings = Newtonsoft.Json.JsonConvert.DeserializeObject<Settings>(
                             await response.Content.ReadAsStringAsync());
                     }
-                    cloudBackend.Dispose();
                     return new ServiceResponse<Settings>(response.StatusCode, settings);
                 }
                 catch (Exception e)
@@ -316,6 +319,10 @@ namespace Jalmebex.EXPORT
                     // Any exception, including a timeout, is reported as BadRequest with no
                     // settings.
                     return new ServiceResponse<Settings>(System.Net.HttpStatusCode.BadRequest);
+                }
+                finally
+                {
+                    cloudBackend?.Dispose();
                 }
             }
             else
@@ -448,6 +455,7 @@ namespace Jalmebex.EXPORT
             if (authorization.token.Length > 10 || IsLocalBackend)
             {
                 HttpResponseMessage response = null;
+                HttpClient cloudBackend = null;
                 try
                 {
                     Logger.Info("Posting measurements to cloud backend", Jalmebex.EventId.Service);
@@ -463,7 +471,7 @@ namespace Jalmebex.EXPORT
                             // token is fetched before posting once more.
                             Authenticate().Wait();
                         }
-                        HttpClient cloudBackend = new HttpClient
+                        cloudBackend = new HttpClient
                         {
                             BaseAddress = new Uri(CloudBackend.apiUrl),
                             Timeout = TimeSpan.FromMilliseconds(timeoutPost)
@@ -486,6 +494,12 @@ namespace Jalmebex.EXPORT
                     // Any exception, including a timeout or a failed re-authentication, is
                     // reported as BadRequest.
                     return System.Net.HttpStatusCode.BadRequest;
+                }
+                finally
+                {
+                    // A post that throws skips the Dispose in the loop, so its client is disposed
+                    // here.
+                    cloudBackend?.Dispose();
                 }
             }
             else

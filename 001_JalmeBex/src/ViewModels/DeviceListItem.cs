@@ -142,8 +142,9 @@ namespace Jalmebex.ViewModels {
 		/// Update additional information about the device.
 		/// </summary>
 		public void UpdateInfo(IReadOnlyDictionary<string, bool> state) {
-			// Only notifications are raised here. The getters read whatever the State dictionary
-			// currently holds.
+			// The getters read the State dictionary, so the new one is stored before the
+			// notifications.
+			State = state;
 			OnPropertyChanged("IsConnectionInitialized");
 			OnPropertyChanged("IsUnpairable");
 		}

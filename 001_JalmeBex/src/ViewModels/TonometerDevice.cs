@@ -207,7 +207,7 @@ namespace Jalmebex.ViewModels {
 		/// <returns>Error code of the action.</returns>
 		public TonometerError UpdateTime() {
 			Logger.Info("Checking tonometer device time");
-			Tonometer.TonometerResponse<DateTimeOffset> timeRes = _controller.GetDeviceDateTime();
+			Tonometer.TonometerResponse<DateTimeOffset> timeRes = _controller?.GetDeviceDateTime();
 			if ((this._controller == null) || timeRes.Deactivated) {
 				// Device deactivated
 				return TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION;

@@ -208,13 +208,13 @@ namespace Jalmebex.Views
         }
 
         /// <summary>
-        /// Each change is taken as one character added or removed, so _nextIndex tracks the text
-        /// length.
+        /// A change may add or remove several characters at once (a selection deleted or typed
+        /// over), so _nextIndex moves one line at a time until it equals the text length.
         /// </summary>
         private void PinInputChanged(object sender, TextChangedEventArgs e)
         {
             var regex = new Regex("^\\d{6}$");
-            if (_pinAnswer.Text.Length > _nextIndex)
+            while (_pinAnswer.Text.Length > _nextIndex)
             {
                 (_pinCanvas.Children[_nextIndex] as Line).Stroke = _brushFilled;
                 (_pinCanvas.Children[_nextIndex] as Line).StrokeThickness = 1;
@@ -226,7 +226,7 @@ namespace Jalmebex.Views
                     (_pinCanvas.Children[_nextIndex] as Line).Stroke = _brushNext;
                 }
             }
-            else
+            while (_pinAnswer.Text.Length < _nextIndex)
             {
                 // When all six are filled, _nextIndex equals MaxLength and there is no line to
                 // reset at that index.

@@ -410,7 +410,7 @@ namespace Jalmebex.Views
                     {
                         case ConnectionType.USB:
                             {
-                                DeviceListItem device = new DeviceListItem(LocalizedResources.SelectBleDevice, description.Id, description.Type, state, new TonometerController(connection, description.Type));
+                                DeviceListItem device = new DeviceListItem(description.Name, description.Id, description.Type, state, new TonometerController(connection, description.Type));
                                 device.PropertyChanged += TonometerPropertyChanged;
                                 // Inserting at 1 keeps the placeholder first. A new USB device
                                 // closes any open PIN dialog and becomes the selection.

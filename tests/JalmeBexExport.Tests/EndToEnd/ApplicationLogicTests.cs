@@ -84,6 +84,9 @@ namespace JalmeBexExport.Tests.EndToEnd
             _provider?.Dispose();
             if (_simulator != null && !_simulator.HasExited)
                 _simulator.Kill();
+            // socat ends on the closed pipe a little later and removes the link then, which must not
+            // be the next test's link.
+            Until(() => !File.Exists(Link));
             jalmeBexLink.Default.LocalMode = _localMode;
             _files.ForEach(File.Delete);
         }
@@ -234,6 +237,27 @@ namespace JalmeBexExport.Tests.EndToEnd
 
             Until(() => logic.StateMachine.State == State.DeviceEmpty);
             lock (_states) Assert.Equal(new[] { State.ReadingMeasurements, State.ReadingMeasurements, State.DeviceEmpty }, _states.ToArray());
+        }
+
+        /// <summary>
+        /// The device list reports the device gone right after it came, while the thread pool is
+        /// busy: the stop ends the USB run, which starts only after it, instead of waiting on its
+        /// polling.
+        /// </summary>
+        [Fact]
+        public void AStopRightAfterTheStartEndsTheRun()
+        {
+            var controller = ConnectUsb("1234AB105", "reading 2024-05-01T10:00:00 R 15.5 1 H");
+            var logic = Logic(true);
+            var busy = new ManualResetEventSlim();
+            for (var i = 0; i < 64; i++)
+                ThreadPool.QueueUserWorkItem(_ => busy.Wait());
+            var stop = new Thread(() => { logic.Start(controller, ConnectionType.USB); logic.StopExecuting(); });
+            stop.Start();
+            Until(() => stop.ThreadState == System.Threading.ThreadState.WaitSleepJoin);
+            busy.Set();
+
+            Assert.True(stop.Join(Timeout));
         }
 
         [Fact]

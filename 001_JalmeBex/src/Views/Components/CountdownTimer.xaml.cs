@@ -62,7 +62,6 @@ namespace Jalmebex.Views.Components
         public CountdownTimer()
         {
             InitializeComponent();
-            DataContext = this;
             Start(50);
         }
 

@@ -81,9 +81,6 @@ namespace Jalmebex.Views.Components {
 
 		public ImageLink() {
 			InitializeComponent();
-			// Bindings in the XAML resolve against this control's own properties. Any DataContext
-			// the control would inherit from its parent is replaced.
-			DataContext = this;
 		}
 	}
 }
