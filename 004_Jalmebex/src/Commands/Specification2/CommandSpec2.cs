@@ -119,9 +119,8 @@ namespace Jalmebex.Commands.Specification2
 		protected override byte[] GenerateHeader(byte[] payload)
 		{
 			// The length is 4 plus the payload, which already includes the command id, LSB first.
-			var packetLength = _flags[Flag.CRC]
-				? new[] {(byte) (4 + payload.Length + 2), (byte) ((4 + payload.Length + 2) >> 8)}
-				: new[] {(byte) (4 + payload.Length), (byte) ((4 + payload.Length) >> 8)};
+			var length = _flags[Flag.CRC] ? 4 + payload.Length + 2 : 4 + payload.Length;
+			var packetLength = new[] {(byte) length, (byte) (length >> 8)};
 			byte startOfTransmission = (byte) '#';
 			var flags = _flags.Flags;
 			return new[] {startOfTransmission, packetLength[0], packetLength[1], flags};
