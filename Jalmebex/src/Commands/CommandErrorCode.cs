@@ -3,7 +3,7 @@ namespace Jalmebex.Commands
 	public enum CommandErrorCode : int
 	{
 		/// <summary>
-		/// Only NO_ERROR is 0; the handler compares codes against 0 directly.
+		/// Only NO_ERROR is 0.
 		/// </summary>
 		NO_ERROR = 0,
 		PARSING_ERROR,

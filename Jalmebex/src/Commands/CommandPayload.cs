@@ -242,7 +242,7 @@ namespace Jalmebex.Commands
         private byte[] GetBinaryPayload()
         {
             int totalLength = 0;
-            int tmpCnt = 0;
+            int offset = 0;
 
             // Each stored value is assumed to be a byte array; any other type throws a null
             // reference here.
@@ -259,9 +259,9 @@ namespace Jalmebex.Commands
             {
                 var newPayload = _lookUpTable[k].ToByteArray(_parameters[k]);
                 
-                Array.ConstrainedCopy(newPayload, 0, finalPayload, tmpCnt, newPayload.Length);
+                Array.ConstrainedCopy(newPayload, 0, finalPayload, offset, newPayload.Length);
                 
-                tmpCnt += newPayload.Length;
+                offset += newPayload.Length;
             }
 
             return finalPayload;
@@ -277,7 +277,7 @@ namespace Jalmebex.Commands
             byte[] newPayload = new byte[0];
 
             var separatorBytes = Encoding.ASCII.GetBytes(separator);
-            int tmpCnt = 0;
+            int offset = 0;
 
             foreach (Enum k in _parameters.Keys)
             {
@@ -288,17 +288,17 @@ namespace Jalmebex.Commands
                 else
                     newPayload = _lookUpTable[k].ToByteArray(_parameters[k]);
 
-                Array.ConstrainedCopy(newPayload, 0, finalPayload, tmpCnt, newPayload.Length);
-                Array.ConstrainedCopy(separatorBytes, 0, finalPayload, tmpCnt + newPayload.Length, separatorBytes.Length);
+                Array.ConstrainedCopy(newPayload, 0, finalPayload, offset, newPayload.Length);
+                Array.ConstrainedCopy(separatorBytes, 0, finalPayload, offset + newPayload.Length, separatorBytes.Length);
 
                 // A separator follows every parameter, the last one included; for example, with "
                 // " as separator, "a" and "b" become "a b " (4 bytes).
-                tmpCnt += newPayload.Length + separatorBytes.Length;
+                offset += newPayload.Length + separatorBytes.Length;
             }
 
             // The result is trimmed to the bytes actually written.
             byte[] temp = finalPayload;
-            finalPayload = new byte[tmpCnt];
+            finalPayload = new byte[offset];
             Array.ConstrainedCopy(temp, 0, finalPayload, 0, finalPayload.Length);
 
             return finalPayload;

@@ -83,21 +83,21 @@ namespace Jalmebex.Commands.Specification1
 
             var parsed = CommandSpec1.FromBytes(resp, ParamS1.DT);
 
-            var _dt = DateTimeOffset.MinValue;
+            var dateTime = DateTimeOffset.MinValue;
 
             if (parsed.ErrorCode == CommandErrorCode.NO_ERROR)
             {
                 // Try to parse with unspecified timezone
-                if (!DateTimeOffset.TryParseExact(parsed[ParamS1.DT].ToString(), "yy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _dt))
+                if (!DateTimeOffset.TryParseExact(parsed[ParamS1.DT].ToString(), "yy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
                 {
-                    if (!DateTimeOffset.TryParseExact(parsed[ParamS1.DT].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _dt))
+                    if (!DateTimeOffset.TryParseExact(parsed[ParamS1.DT].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
                     {
-                        return new CommandExecutionResult<DateTimeOffset>(_dt, CommandErrorCode.PARSING_ERROR);
+                        return new CommandExecutionResult<DateTimeOffset>(dateTime, CommandErrorCode.PARSING_ERROR);
                     }
                 }
             }
 
-            return new CommandExecutionResult<DateTimeOffset>(_dt, parsed.ErrorCode);
+            return new CommandExecutionResult<DateTimeOffset>(dateTime, parsed.ErrorCode);
         }
 
         private string DetermineDeviceType(string serial)
@@ -232,8 +232,7 @@ namespace Jalmebex.Commands.Specification1
 
         public CommandExecutionResult UpdateDeviceSoftware(IConnectionIO writer, byte[] softwareData)
         {
-            // 3 is the fixed header size   
-            int transmitChunkSize = (int)(writer.BufferSize - 3);
+            int transmitChunkSize = (int)(writer.BufferSize - CommandSpec1.HEADER_SIZE);
             int offset = 0;
 
             // start new update session

@@ -101,14 +101,14 @@ namespace Jalmebex.Commands.Specification2
 		public CommandExecutionResult SetRentalMode(IConnectionIO writer, bool trueFalse, DateTime rentalEndTime)
 		{
 			// The rental end is sent without an offset, as local wall-clock text.
-			string formatter = rentalEndTime.ToString("yyyy'-'MM'-'ddTHH':'mm':'ss");
+			string rentalEnd = rentalEndTime.ToString("yyyy'-'MM'-'ddTHH':'mm':'ss");
 			byte[] responsePayload = null;
 			// The end time is only sent when rental mode is switched on.
 			if (trueFalse)
 			{
 				var command = new CommandSpec2(21857, Flag.NO_VALIDATION);
 				command.Add(ParamS2.RENTAL_MODE, "ON");
-				command.Add(ParamS2.END, formatter);
+				command.Add(ParamS2.END, rentalEnd);
 				responsePayload = writer.SendDataAndWaitMultipleResponses(command.MakeSendBuffer(), _lengthChecker);
 			}
 			else
@@ -277,8 +277,7 @@ namespace Jalmebex.Commands.Specification2
 			}
 			// Chunk size matches GetMaxPayloadSize; with BufferSize 64 and 1000 bytes of data this
 			// sends 17 full chunks and a last one of 14 bytes.
-			var s = writer.BufferSize - CommandSpec2.HEADER_SIZE;
-			var chunkSize = (int) s;
+			var chunkSize = (int)(writer.BufferSize - CommandSpec2.HEADER_SIZE);
 			var dataDone = 0;
 			while (dataDone < softwareData.Length)
 			{
@@ -353,9 +352,8 @@ namespace Jalmebex.Commands.Specification2
 		{
 			// Accepts timestamps with or without a time zone offset; ParseExact throws on any
 			// other form.
-			var x = DateTimeOffset.ParseExact(iso8601String, new[] { "yyyy-MM-dd'T'HH:mm:sszzz" , "yyyy-MM-dd'T'HH:mm:ss"}, CultureInfo.InvariantCulture,
+			return DateTimeOffset.ParseExact(iso8601String, new[] { "yyyy-MM-dd'T'HH:mm:sszzz" , "yyyy-MM-dd'T'HH:mm:ss"}, CultureInfo.InvariantCulture,
 				DateTimeStyles.None);
-			return x;
 		}
 
 		private TonometerMeasurement GetMeasurement(IConnectionIO writer, ref bool end, ref bool error,
@@ -379,15 +377,14 @@ namespace Jalmebex.Commands.Specification2
 				ParamS2.EYE, ParamS2.DT, ParamS2.INCL, ParamS2.R1, ParamS2.R2,
 				ParamS2.R3, ParamS2.R4, ParamS2.R5, ParamS2.R6, ParamS2.ID, ParamS2.MM);
 			errorCode = response.ErrorCode;
-			if (errorCode == 0)
+			if (errorCode == CommandErrorCode.NO_ERROR)
 			{
 				var time = ParseIso8601(response[ParamS2.DT].ToString());
 				// A missing ID defaults to 0.
 				var id = response[ParamS2.ID] == null ? 0 : Convert.ToInt32(response[ParamS2.ID]);
-				DateTimeOffset measTime = time;
 				TonometerMeasurement m = new TonometerMeasurement(
 					id,
-					measTime, //time
+					time,
 					response[ParamS2.EYE] != null ? ((response[ParamS2.EYE].Equals("OD") || response[ParamS2.EYE].Equals("RIGHT")) ? Eye.Right : Eye.Left) : Eye.Undefined,
 					Convert.ToSingle(response[ParamS2.IOP], CultureInfo.InvariantCulture),
 					Convert.ToInt32(response[ParamS2.STDL]),

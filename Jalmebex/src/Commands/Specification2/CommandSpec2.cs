@@ -56,7 +56,7 @@ namespace Jalmebex.Commands.Specification2
 				}
 				// A non-zero hint must be contained in the frame flags; PARTIAL and other flags may
 				// be set beside it.
-				if (fHints != 0 && !flags[fHints])
+				if (fHints != Flag.NO_VALIDATION && !flags[fHints])
 				{
 					return new CommandSpec2(CommandErrorCode.PACKET_HEADER_FLAGS_ERROR);
 				}

@@ -15,7 +15,7 @@ namespace Jalmebex.Connections.Connection
     public class GattConnectionIO : IConnectionIO
     {
         /// <summary>
-        /// The tonometer's GATT ids. Assumed: the first commit names no service or characteristic.
+        /// The tonometer's GATT ids, assumed: no service or characteristic is given elsewhere.
         /// </summary>
         public static class GattIds
         {

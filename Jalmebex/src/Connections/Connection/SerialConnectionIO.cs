@@ -13,7 +13,7 @@ namespace Jalmebex.Connections.Connection
     public class SerialConnectionIO : IConnectionIO
     {
         /// <summary>
-        /// Assumed: the first commit names no line settings (a pty ignores them).
+        /// Assumed line settings: none are given elsewhere (a pty ignores them).
         /// </summary>
         private const int BaudRate = 115200;
         private const int ReplyTimeout = 1000;

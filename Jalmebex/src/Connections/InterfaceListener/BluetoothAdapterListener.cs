@@ -45,8 +45,8 @@ namespace Jalmebex.Connections.InterfaceListener
             InterfaceExists = adapter != null;
             if (adapter != null)
             {
-                var a = BitConverter.GetBytes(adapter.BluetoothAddress);
-                InterfaceMac = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", a[5], a[4], a[3], a[2], a[1], a[0]);
+                var addressBytes = BitConverter.GetBytes(adapter.BluetoothAddress);
+                InterfaceMac = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", addressBytes[5], addressBytes[4], addressBytes[3], addressBytes[2], addressBytes[1], addressBytes[0]);
                 _radio = await adapter.GetRadioAsync();
             }
             if (_radio != null)

@@ -66,8 +66,8 @@ namespace Jalmebex.Commands.Specification1
                     return new CommandSpec1(CommandErrorCode.MISSING_DATA_ERROR);
 
                 hiddenCommand = bytes[2];
-                newBytes = new byte[header[1] - 3];
-                Array.ConstrainedCopy(bytes, 3, newBytes, 0, newBytes.Length);
+                newBytes = new byte[header[1] - HEADER_SIZE];
+                Array.ConstrainedCopy(bytes, (int)HEADER_SIZE, newBytes, 0, newBytes.Length);
             }
 
             try
@@ -90,9 +90,9 @@ namespace Jalmebex.Commands.Specification1
             byte header = (byte)'#';
             // The length counts '#', the length byte and the payload, and the payload already
             // includes the command byte. A total over 255 wraps around.
-            byte headerSize = (byte)(2 + (byte)payload.Length);
+            byte frameLength = (byte)(2 + (byte)payload.Length);
 
-            return new byte[] { header, headerSize };
+            return new byte[] { header, frameLength };
         }
 
         protected override byte[] GeneratePayload()
