@@ -22,7 +22,7 @@ namespace InstallerHelper
             InitializeComponent();
             // Both hooks stop the background process before the installer changes any files.
             BeforeInstall += Installer_Before;
-            BeforeUninstall += Unistaller_Before;
+            BeforeUninstall += Uninstaller_Before;
         }
 
         private void Installer_Before(object sender, InstallEventArgs e)
@@ -30,7 +30,7 @@ namespace InstallerHelper
             StopBackgroundProcess();
         }
 
-        private void Unistaller_Before(object sender, InstallEventArgs e)
+        private void Uninstaller_Before(object sender, InstallEventArgs e)
         {
             StopBackgroundProcess();
         }
@@ -98,10 +98,10 @@ namespace InstallerHelper
         private void StopBackgroundProcess()
         {
             // The name is given without ".exe". When nothing is running, the array is empty.
-            var process = System.Diagnostics.Process.GetProcessesByName("jalmeBex Export Background");
-            if (process.Length != 0)
+            var processes = System.Diagnostics.Process.GetProcessesByName("jalmeBex Export Background");
+            if (processes.Length != 0)
             {
-                foreach (var item in process)
+                foreach (var item in processes)
                 {
                     try
                     {

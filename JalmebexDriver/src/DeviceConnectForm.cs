@@ -16,7 +16,7 @@ namespace Jalmebex.Driver
         private IContainer components;
         private Button cancelButton;
         private Label confirmTextLabel;
-        private Button button1;
+        private Button confirmButton;
 
         public DeviceConnectForm()
         {
@@ -67,7 +67,7 @@ namespace Jalmebex.Driver
         }
         #endregion
 
-        #region Properites
+        #region Properties
 
         public bool DeviceDetected => deviceDetected;
 
@@ -87,7 +87,7 @@ namespace Jalmebex.Driver
             ComponentResourceManager resources = new ComponentResourceManager(typeof(DeviceConnectForm));
             cancelButton = new Button();
             confirmTextLabel = new Label();
-            button1 = new Button();
+            confirmButton = new Button();
             SuspendLayout();
             //
             // cancelButton
@@ -111,23 +111,23 @@ namespace Jalmebex.Driver
             confirmTextLabel.TabIndex = 1;
             confirmTextLabel.Text = resources.GetString("confirmTextLabel.Text");
             //
-            // button1
+            // confirmButton
             //
-            button1.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            button1.Location = new System.Drawing.Point(171, 245);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(233, 36);
-            button1.TabIndex = 2;
-            button1.Text = "Proceed without connecting the device\r\n[NOT RECOMMENDED]";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += new EventHandler(ConfirmButton_Click);
+            confirmButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            confirmButton.Location = new System.Drawing.Point(171, 245);
+            confirmButton.Name = "confirmButton";
+            confirmButton.Size = new System.Drawing.Size(233, 36);
+            confirmButton.TabIndex = 2;
+            confirmButton.Text = "Proceed without connecting the device\r\n[NOT RECOMMENDED]";
+            confirmButton.UseVisualStyleBackColor = true;
+            confirmButton.Click += new EventHandler(ConfirmButton_Click);
             //
             // DeviceConnectForm
             //
             AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(526, 293);
-            Controls.Add(button1);
+            Controls.Add(confirmButton);
             Controls.Add(confirmTextLabel);
             Controls.Add(cancelButton);
             MaximizeBox = false;

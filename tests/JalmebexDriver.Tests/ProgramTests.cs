@@ -9,7 +9,7 @@ namespace Jalmebex.Driver.Tests
         /// <summary>Clicks a button of the shown prompt; its loop ends and Main reports the choice.</summary>
         [Theory]
         [InlineData("cancelButton", 1)]
-        [InlineData("button1", 2)]
+        [InlineData("confirmButton", 2)]
         public void ButtonEndsTheLoopWithItsExitCode(string button, int exitCode)
         {
             EventHandler click = null;
