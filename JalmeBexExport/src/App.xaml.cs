@@ -100,25 +100,25 @@ namespace Jalmebex
                 {
                     Logger.Info("Initializing application");
 
-                    CultureInfo ci = CultureInfo.CurrentCulture;
-                    CultureInfo ciuic = supportedUICultures.Contains(CultureInfo.CurrentUICulture.Name) ? CultureInfo.CurrentUICulture : new CultureInfo("en-US");
+                    CultureInfo culture = CultureInfo.CurrentCulture;
+                    CultureInfo uiCulture = supportedUICultures.Contains(CultureInfo.CurrentUICulture.Name) ? CultureInfo.CurrentUICulture : new CultureInfo("en-US");
                     // Formatting follows the chosen interface language instead of the system's
                     // regional settings.
-                    ci = ciuic;
+                    culture = uiCulture;
 
                     // if culture for this instance is defined in user settings use it, otherwise fallback to system UI culture
                     if (supportedUICultures.Contains(jalmeBexLink.Default.Culture))
                     {
-                        ciuic = new CultureInfo(jalmeBexLink.Default.Culture.Trim());
-                        ci = ciuic;
+                        uiCulture = new CultureInfo(jalmeBexLink.Default.Culture.Trim());
+                        culture = uiCulture;
                     }
 
                     Thread.CurrentThread.Name = "GUI_Thread";
-                    Thread.CurrentThread.CurrentCulture = ci;
-                    Thread.CurrentThread.CurrentUICulture = ciuic;
+                    Thread.CurrentThread.CurrentCulture = culture;
+                    Thread.CurrentThread.CurrentUICulture = uiCulture;
 
-                    Logger.Info("Current Culture", Encoding.UTF8.GetBytes(ci.DisplayName));
-                    Logger.Info("Current UICulture", Encoding.UTF8.GetBytes(ciuic.DisplayName));
+                    Logger.Info("Current Culture", Encoding.UTF8.GetBytes(culture.DisplayName));
+                    Logger.Info("Current UICulture", Encoding.UTF8.GetBytes(uiCulture.DisplayName));
 
                     base.OnStartup(e);
                     Logger.Info("Application initialized");

@@ -102,7 +102,7 @@ namespace Jalmebex.AppLogic
                 {
                     // The disconnect notice is started without waiting, because GetAwaiter does
                     // not block.
-                    var @continue = _cloudConnector.DeviceConnectedAsync(StateMachine.ActivatedTonometer.Description.Serial, false).GetAwaiter();
+                    _cloudConnector.DeviceConnectedAsync(StateMachine.ActivatedTonometer.Description.Serial, false).GetAwaiter();
                 }
             }
             if (_deactivationEvent != null)
@@ -460,7 +460,7 @@ namespace Jalmebex.AppLogic
             if (isLoggedIn && StateMachine.Backend.registered)
             {
                 // Get Updates from Cloud
-                Updates device = _cloudConnector.GetUpdatesAsync(tonometer.Description.Serial, tonometer.Description.Software, tonometer.Description.Model).Result;
+                Updates updates = _cloudConnector.GetUpdatesAsync(tonometer.Description.Serial, tonometer.Description.Software, tonometer.Description.Model).Result;
 
                 if (StateMachine.SwUpdates == null)
                 {
@@ -468,20 +468,20 @@ namespace Jalmebex.AppLogic
                 }
                 // Only ClientUpdate and the current model's entry are replaced. Entries from
                 // earlier runs with other models are kept.
-                StateMachine.SwUpdates.ClientUpdate = device.clientSoftwareUpdate;
+                StateMachine.SwUpdates.ClientUpdate = updates.clientSoftwareUpdate;
                 switch (tonometer.Description.Model)
                 {
                     case DeviceType.JalmebexHome:
-                        StateMachine.SwUpdates.JalmebexHomeUpdate = device.deviceFirmwareUpdate;
+                        StateMachine.SwUpdates.JalmebexHomeUpdate = updates.deviceFirmwareUpdate;
                         break;
                     case DeviceType.JalmebexPro:
-                        StateMachine.SwUpdates.JalmebexProUpdate = device.deviceFirmwareUpdate;
+                        StateMachine.SwUpdates.JalmebexProUpdate = updates.deviceFirmwareUpdate;
                         break;
                     case DeviceType.TA031:
-                        StateMachine.SwUpdates.JalmebexIC200Update = device.deviceFirmwareUpdate;
+                        StateMachine.SwUpdates.JalmebexIC200Update = updates.deviceFirmwareUpdate;
                         break;
                     case DeviceType.TA023:
-                        StateMachine.SwUpdates.JalmebexHome2Update = device.deviceFirmwareUpdate;
+                        StateMachine.SwUpdates.JalmebexHome2Update = updates.deviceFirmwareUpdate;
                         break;
                     default:
                         break;

@@ -28,19 +28,19 @@ namespace Jalmebex.AppLogic
             int dateOffsetInMinutes = 0;
             if (model == DeviceType.TA031)
             {
-                string dateTimeFormat = date.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture);
-                dateTimeFormat = dateTimeFormat.Replace(":", "");
+                string offsetText = date.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture);
+                offsetText = offsetText.Replace(":", "");
 
                 var regex = new System.Text.RegularExpressions.Regex(@"([-|+]\d{2})(\d{2})");
 
-                var rgx = regex.Match(dateTimeFormat);
-                if (rgx.Success)
+                var match = regex.Match(offsetText);
+                if (match.Success)
                 {
                     int hours, minutes;
                     try
                     {
-                        hours = int.Parse(rgx.Groups[1].ToString());
-                        minutes = int.Parse(rgx.Groups[2].ToString());
+                        hours = int.Parse(match.Groups[1].ToString());
+                        minutes = int.Parse(match.Groups[2].ToString());
 
                         // The sign of the hours is applied to the minutes, so "-03:30" gives -180
                         // - 30 = -210 rather than -150.

@@ -423,8 +423,7 @@ namespace Jalmebex.EXPORT
                 {
                     Logger.Info("Device registry response - Success (" + (int)response.StatusCode + ")", Jalmebex.EventId.Service);
                     var backendTask = response.Content.ReadAsAsync(typeof(Backend));
-                    var backendResponse = (Backend)await backendTask;
-                    backend = backendResponse;
+                    backend = (Backend)await backendTask;
                     // A backend counts as registered only when the registry returns a login URL.
                     if (backend.loginUrl != null)
                     {

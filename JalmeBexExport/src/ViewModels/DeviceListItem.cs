@@ -55,7 +55,7 @@ namespace Jalmebex.ViewModels {
 		/// Check the connection requests to this device.
 		/// </summary>
 		/// <returns>True if no connection requests are open.</returns>
-		public bool HasOpenRequests() {
+		public bool HasNoOpenRequests() {
 			// This returns true when the list is empty, the same test RemoveRequest uses for its
 			// result.
 			lock (_requestsLock) {

@@ -104,13 +104,13 @@ namespace Jalmebex.ViewModels {
 			
 			var res = _controller?.SetRentalMode(trueFalse, DateTime.Compare(rentalEnd, dateTime2000) < 0 ? dateTime2000 : rentalEnd);
 
-			if (_controller == null || (res as Tonometer.TonometerResponse<object>).Deactivated)
+			if (_controller == null || res.Deactivated)
 			{
 				// Device deactivated
 				return TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION;
 			}
 
-			if (!(res as Tonometer.TonometerResponse<object>).Success)
+			if (!res.Success)
 			{ 
 				// Command did not succeed
 				return TonometerError.TONOMETER_COMMAND_FAILED;
@@ -153,12 +153,12 @@ namespace Jalmebex.ViewModels {
 		{
 			var res = _controller?.SetHideMode(trueFalse);
 
-			if (_controller == null || (res as Tonometer.TonometerResponse<object>).Deactivated) {
+			if (_controller == null || res.Deactivated) {
 				// Device deactivated
 				return TonometerError.TONOMETER_DEACTIVATED_DURING_OPERATION;
 			}
 
-			if (!(res as Tonometer.TonometerResponse<object>).Success) { 
+			if (!res.Success) { 
 				// Command did not succeed
 				return TonometerError.TONOMETER_COMMAND_FAILED;
 			}
@@ -313,9 +313,9 @@ namespace Jalmebex.ViewModels {
 		private Tonometer.TonometerController _controller;
 		private static TonometerDescriptionStorage _tonometerDescriptionStorage = new TonometerDescriptionStorage();
 
-		internal void ClearMeasurements(bool immeadiately) {
+		internal void ClearMeasurements(bool immediately) {
 			_controller?.ClearMeasurements();
-			if (immeadiately) {
+			if (immediately) {
 				Description.ClearMeasurementsImmediately();
 			} else {
 				// This only marks measurements as deleted. They stay in the list until Unload runs
