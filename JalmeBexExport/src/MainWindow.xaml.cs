@@ -46,7 +46,7 @@ namespace Jalmebex
         /// Task of the rental-expired message box. Non-null means the message has been shown for
         /// the current connection, so it is not shown twice. It is cleared on disconnect.
         /// </summary>
-        private Task t = null;
+        private Task rentalExpiredMessageTask = null;
 
         private const UInt32 WM_CLOSE = 0x0010;
         [DllImport("user32.dll", EntryPoint = "FindWindow", SetLastError = true)]
@@ -80,7 +80,7 @@ namespace Jalmebex
             OnNotifyPropertyChanged(propertyName);
         }
         private KeyValuePair<string, string> _selectedKeyVal;
-        private uint cnt = 0;
+        private uint selectedKeyValSetCount = 0;
         public KeyValuePair<string, string> SelectedKeyVal
         {
             get
@@ -89,7 +89,7 @@ namespace Jalmebex
             }
             set
             {
-                cnt++;
+                selectedKeyValSetCount++;
                 // Re-selecting the current language is ignored, but the call is still counted
                 // above.
                 if (this._selectedKeyVal.Key == value.Key)
@@ -109,7 +109,7 @@ namespace Jalmebex
 
                 // The first call comes from the constructor while it fills the language list, so
                 // only later selections close and rebuild the window.
-                if (cnt>1)
+                if (selectedKeyValSetCount>1)
                 {
                     try
                     {
@@ -142,8 +142,7 @@ namespace Jalmebex
                         // The new window becomes the main window before shutdown-on-close is
                         // restored, so closing it later ends the application. Any failure in this
                         // sequence is swallowed and leaves the language unchanged on screen.
-                        MainWindow OnLanguageChange = new MainWindow();
-                        Application.Current.MainWindow = OnLanguageChange;
+                        Application.Current.MainWindow = new MainWindow();
                         Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
                     }
                     catch (Exception)
@@ -251,19 +250,19 @@ namespace Jalmebex
 
 
             // Combobox language selection binding 
-            List<string> s = (new System.Collections.Generic.List<string>((
+            List<string> cultureNames = (new System.Collections.Generic.List<string>((
         ((App)(System.Windows.Application.Current)).supportedUICultures).OrderBy(
         (a) => { return a; })));
             LanguageKeyValList = new ObservableCollection<KeyValuePair<string, string>>();
 
             // Items are sorted by culture name. The entry matching the current culture is
             // selected, which is the first SelectedKeyVal call.
-            foreach (string ss in s)
+            foreach (string cultureName in cultureNames)
             {
-                string str = resourceManager.GetString(ss.Replace("-", ""), Culture);
-                KeyValuePair<string, string> keyVal = new KeyValuePair<string, string>(ss, str);
+                string languageName = resourceManager.GetString(cultureName.Replace("-", ""), Culture);
+                KeyValuePair<string, string> keyVal = new KeyValuePair<string, string>(cultureName, languageName);
                 LanguageKeyValList.Add(keyVal);
-                if (ss == CultureInfo.CurrentCulture.Name)
+                if (cultureName == CultureInfo.CurrentCulture.Name)
                 {
                     this.SelectedKeyVal = keyVal;
                 }
@@ -307,7 +306,7 @@ namespace Jalmebex
 
         private void ShowRentalExpiredMessage()
         {
-            t = Task.Run(() =>
+            rentalExpiredMessageTask = Task.Run(() =>
             {
                 System.Windows.Forms.MessageBoxManager.OK = resourceManager.GetString("buttonOk", Culture);
                 System.Windows.Forms.MessageBoxManager.Register();
@@ -653,11 +652,11 @@ namespace Jalmebex
             }
         }
 
-        private void StateMachine_PropertyChanged2(object sender, PropertyChangedEventArgs e)
+        private void StateMachine_RentalPeriodExpiredChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "RentalPeriodExpired")
             {
-                if (ApplicationLogic.StateMachine.RentalPeriodExpired && t == null)
+                if (ApplicationLogic.StateMachine.RentalPeriodExpired && rentalExpiredMessageTask == null)
                 {
                     ShowRentalExpiredMessage();
                 }
@@ -824,10 +823,10 @@ namespace Jalmebex
                         System.Windows.Forms.MessageBoxManager.OK = resourceManager.GetString("buttonOk", Culture);
                         System.Windows.Forms.MessageBoxManager.Cancel = resourceManager.GetString("buttonCancel", Culture);
                         System.Windows.Forms.MessageBoxManager.Register();
-                        System.Windows.Forms.DialogResult toexportornottoexport = System.Windows.Forms.MessageBox.Show(resourceManager.GetString("clearConfirmationText", Culture), resourceManager.GetString("buttonClear", Culture), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                        System.Windows.Forms.DialogResult okCancel = System.Windows.Forms.MessageBox.Show(resourceManager.GetString("clearConfirmationText", Culture), resourceManager.GetString("buttonClear", Culture), System.Windows.Forms.MessageBoxButtons.OKCancel, System.Windows.Forms.MessageBoxIcon.Asterisk, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                         System.Windows.Forms.MessageBoxManager.Unregister();
 
-                        if (toexportornottoexport == System.Windows.Forms.DialogResult.OK)
+                        if (okCancel == System.Windows.Forms.DialogResult.OK)
                         {
                             _SaveLocalCopy(clearFromDevice: true);
                             return;
@@ -988,8 +987,8 @@ namespace Jalmebex
             {
                 return;
             }
-            Process[] ics = Process.GetProcessesByName(kickstarterName);
-            if (ics.Length == 0)
+            Process[] kickStarterProcesses = Process.GetProcessesByName(kickstarterName);
+            if (kickStarterProcesses.Length == 0)
             {
                 Logger.Info("JalmebexKickStarter process not found --> Start it!");
                 try
@@ -1037,7 +1036,7 @@ namespace Jalmebex
                     HandleTonometerActivation(tonometer.Controller);
                     // The rental-expiry watcher is attached only while a device is connected and
                     // detached again on disconnect.
-                    ApplicationLogic.StateMachine.PropertyChanged += StateMachine_PropertyChanged2;
+                    ApplicationLogic.StateMachine.PropertyChanged += StateMachine_RentalPeriodExpiredChanged;
                     break;
                 case TonometerStatus.TONOMETER_CONNECTING:
                     if (tonometer.ConnectionType == ConnectionType.BLE)
@@ -1058,10 +1057,10 @@ namespace Jalmebex
                         ApplicationLogic.StateMachine.State = State.ConnectDevice;
                     }
                     HandleTonometerDeactivation();
-                    ApplicationLogic.StateMachine.PropertyChanged -= StateMachine_PropertyChanged2;
-                    if (t != null) 
+                    ApplicationLogic.StateMachine.PropertyChanged -= StateMachine_RentalPeriodExpiredChanged;
+                    if (rentalExpiredMessageTask != null) 
                     {
-                        t = null;
+                        rentalExpiredMessageTask = null;
                         CloseRentalExpiredMessage();
                     }
                     break;

@@ -73,8 +73,8 @@ namespace Jalmebex.Views
 
             // These read the executable that started the process.
             _AssemblyVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
-            _AssemblyName = System.Reflection.Assembly.GetEntryAssembly().GetName().Name.ToString();
-            _AssemblyFullName = System.Reflection.Assembly.GetEntryAssembly().GetName().FullName.ToString();
+            _AssemblyName = System.Reflection.Assembly.GetEntryAssembly().GetName().Name;
+            _AssemblyFullName = System.Reflection.Assembly.GetEntryAssembly().GetName().FullName;
             // FileVersionInfo reads the Win32 version resource of the file on disk, which can
             // differ from the assembly Version above.
             _FileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).FileVersion;
@@ -121,8 +121,7 @@ namespace Jalmebex.Views
             {
                 // The identifier after the label is a fixed literal. It does not follow the
                 // assembly or file version.
-                string tmpUdi = ResourceManager.GetString("productUdi", Culture) + " (01)06430033850978(10)2.1.0";
-                return tmpUdi;
+                return ResourceManager.GetString("productUdi", Culture) + " (01)06430033850978(10)2.1.0";
             }
         }
 

@@ -120,7 +120,7 @@ namespace Jalmebex.Views
 
         private TextBox _pinAnswer;
         private Canvas _pinCanvas;
-        private AutoResetEvent _pairingTimer;
+        private AutoResetEvent _pairingEnded;
         private PairingDialogState _state;
 
         /// <summary>
@@ -131,13 +131,13 @@ namespace Jalmebex.Views
         private void btnDialogOk_Click(object sender, RoutedEventArgs e)
         {
             State = PairingDialogState.WAITING_RESULT;
-            _pairingTimer = new AutoResetEvent(false);
+            _pairingEnded = new AutoResetEvent(false);
             RaiseEvent(new RoutedEventArgs(PinProvidedEvent));
             Task.Run(() =>
             {
                 // If PairingEnded has not signalled within 20 000 ms (20 s), the result is shown
                 // as critical.
-                if (!_pairingTimer.WaitOne(20000))
+                if (!_pairingEnded.WaitOne(20000))
                 {
                     State = PairingDialogState.RESULT_CRITICAL;
                 }
@@ -147,7 +147,7 @@ namespace Jalmebex.Views
         public void PairingEnded(ConnectionError error)
         {
             // Signalling comes first so the 20 s wait stops whatever the outcome.
-            _pairingTimer?.Set();
+            _pairingEnded?.Set();
             // A Windows pairing failure is always shown as critical, even when no result was
             // awaited.
             if (error == ConnectionError.ERROR_CRITICAL_PAIRING_FAILED)

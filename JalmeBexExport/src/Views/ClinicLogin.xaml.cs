@@ -31,8 +31,7 @@ namespace Jalmebex.Views
         {
             // RaiseEvent makes this control the source, so handlers see ClinicLogin, not the
             // Hyperlink.
-            RoutedEventArgs r = new RoutedEventArgs(LoginClickEvent);
-            RaiseEvent(r);
+            RaiseEvent(new RoutedEventArgs(LoginClickEvent));
         }
     }
 }

@@ -59,12 +59,12 @@ namespace Jalmebex.Views
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        public static readonly DependencyProperty UwpSupportedproperty = DependencyProperty.Register("UwpSupported", typeof(bool), typeof(TonometerManagerView), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
+        public static readonly DependencyProperty UwpSupportedProperty = DependencyProperty.Register("UwpSupported", typeof(bool), typeof(TonometerManagerView), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
         public bool UwpSupported
         {
-            get { return (bool)GetValue(UwpSupportedproperty); }
-            set { SetValue(UwpSupportedproperty, value); }
+            get { return (bool)GetValue(UwpSupportedProperty); }
+            set { SetValue(UwpSupportedProperty, value); }
         }
 
         public bool IsUsbDeviceConnected
@@ -92,18 +92,18 @@ namespace Jalmebex.Views
                 }
             }
         }
-        private bool cFlag = false;
+        private bool btDisabledMsgPending = false;
         private Timer btStateTimer;
         private bool _isUsbDeviceConnected;
 
         /// <summary>
         /// This runs on a timer thread 2 s after Bluetooth was reported off. The balloon shows only
-        /// if the adapter exists, Bluetooth is still off and cFlag is still set. Clearing cFlag
-        /// lets the next disable start the timer again.
+        /// if the adapter exists, Bluetooth is still off and btDisabledMsgPending is still set.
+        /// Clearing btDisabledMsgPending lets the next disable start the timer again.
         /// </summary>
         private void OnShowBtDisabledMsg(object source, ElapsedEventArgs e)
         {
-            if (BleAdapterFound && !BtEnabledOnWindows && cFlag)
+            if (BleAdapterFound && !BtEnabledOnWindows && btDisabledMsgPending)
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -111,7 +111,7 @@ namespace Jalmebex.Views
                     mw.tray.Visible = true;
                     mw.ShowInTaskbar = true;
                     mw.tray.ShowBalloonTip(5000, "", Extensions.Extensions.GetLocalizedString("btDisabledOnWindowsCaption"), System.Windows.Forms.ToolTipIcon.Warning);
-                    cFlag = false;
+                    btDisabledMsgPending = false;
                 });
             }
         }
@@ -125,8 +125,8 @@ namespace Jalmebex.Views
                     _btEnabledOnWindows = value;
                     OnNotifyPropertyChanged("BtEnabledOnWindows");
                     // The one-shot timer is created once and reused. Turning Bluetooth back on
-                    // clears cFlag, so a pending tick shows nothing.
-                    if (!_btEnabledOnWindows && !cFlag)
+                    // clears btDisabledMsgPending, so a pending tick shows nothing.
+                    if (!_btEnabledOnWindows && !btDisabledMsgPending)
                     {
                         if (btStateTimer == null)
                         {
@@ -135,11 +135,11 @@ namespace Jalmebex.Views
                             btStateTimer.AutoReset = false;
                         }
                         btStateTimer.Start();
-                        cFlag = true;
+                        btDisabledMsgPending = true;
                     }
                     else
                     {
-                        cFlag = false;
+                        btDisabledMsgPending = false;
 
                     }
                 }
@@ -280,7 +280,7 @@ namespace Jalmebex.Views
         }
         /// <summary>
         /// Pairing runs only for items whose connection is not initialized, followed by a 2 s pause
-        /// before ADD. shouldChangeStatus records whether pairing succeeded or was skipped. If it
+        /// before CONNECT. shouldChangeStatus records whether pairing succeeded or was skipped. If it
         /// is false, no further status is written here.
         /// </summary>
         private void ConnectTonometer(DeviceListItem item)
@@ -323,7 +323,7 @@ namespace Jalmebex.Views
                     }
                 }
 
-                // The final status is written only when RemoveRequest(ADD) returns true. A
+                // The final status is written only when RemoveRequest(CONNECT) returns true. A
                 // ERROR_INITIALIZATION_FAILED from controller setup leaves the status at TONOMETER_CONNECTING.
                 if (shouldChangeStatus && item.RemoveRequest(ConnectionRequestCode.CONNECT))
                 {
@@ -341,7 +341,7 @@ namespace Jalmebex.Views
                 item.AddRequest(ConnectionRequestCode.UNPAIR_BLE);
                 ChangeTonometerStatus(item, TonometerStatus.TONOMETER_UNPAIRING);
                 _connectionProvider.Request(ConnectionRequestCode.UNPAIR_BLE, item.Id);
-                // UNPAIRED is written only when RemoveRequest(UNPAIR) returns true.
+                // UNPAIRED is written only when RemoveRequest(UNPAIR_BLE) returns true.
                 if (item.RemoveRequest(ConnectionRequestCode.UNPAIR_BLE))
                 {
                     ChangeTonometerStatus(item, TonometerStatus.TONOMETER_UNPAIRED);
@@ -376,16 +376,16 @@ namespace Jalmebex.Views
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    DeviceListItem tonometerElementToRemove = Tonometers.FirstOrDefault(item => item.Id == description.Id);
+                    DeviceListItem tonometerElement = Tonometers.FirstOrDefault(item => item.Id == description.Id);
                     // Only an item in TONOMETER_CONNECTED is marked disconnected. Items that are
                     // pairing or connecting are left alone.
-                    if (tonometerElementToRemove != null && tonometerElementToRemove.Status == TonometerStatus.TONOMETER_CONNECTED)
+                    if (tonometerElement != null && tonometerElement.Status == TonometerStatus.TONOMETER_CONNECTED)
                     {
-                        if (tonometerElementToRemove == SelectedTonometer)
+                        if (tonometerElement == SelectedTonometer)
                         {
                             SelectedTonometer = DEFAULT_SELECTION;
                         }
-                        tonometerElementToRemove.Status = TonometerStatus.TONOMETER_DISCONNECTED;
+                        tonometerElement.Status = TonometerStatus.TONOMETER_DISCONNECTED;
                     }
                 }, System.Windows.Threading.DispatcherPriority.Normal);
             }
