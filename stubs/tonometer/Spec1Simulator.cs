@@ -64,14 +64,17 @@ namespace Stubs.Tonometer
         }
 
         /// <summary>
-        /// Each 'M' answers the next reading, oldest first; after the last one 0xFF ends the data
-        /// until another command starts the next read from the first.
+        /// Each 'M' answers the next reading, oldest first; after the last one 0xFF ends the data,
+        /// and the next 'M' (or another command) starts the next read from the first.
         /// </summary>
         private byte[] NextReading()
         {
             var i = _reads++;
             if (i >= _data.Readings.Count)
+            {
+                _reads = 0;
                 return new byte[] { 0xFF };
+            }
             var r = _data.Readings[i];
             return Frame('M', string.Format(CultureInfo.InvariantCulture, "{0} StdL={1} IOP={2} Eye={3} Mode={4}",
                 r.Time.ToString(DT, CultureInfo.InvariantCulture), r.StdL, r.Iop, r.Eye, r.Mode));

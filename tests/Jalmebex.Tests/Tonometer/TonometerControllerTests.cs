@@ -80,13 +80,18 @@ namespace Jalmebex.Tests.Tonometer
         [InlineData(Specification.S2, 16)]
         public void MeasurementsComeNewestFirstUntilEndOfData(Specification spec, int frameSize)
         {
-            var result = Connect(spec, frameSize).GetMeasurementsUntil(DateTimeOffset.MinValue, -1);
+            var controller = Connect(spec, frameSize);
+            Assert.Equal(3, controller.GetMeasurementsUntil(DateTimeOffset.MinValue, -1).Data.Count);
+            _data.Readings.Add(new Reading { Time = _data.Readings[2].Time.AddHours(1), Iop = 14, StdL = 5, Intermediate = new double[6] });
+
+            // A second read on the same connection starts again and sees the readings taken in between.
+            var result = controller.GetMeasurementsUntil(DateTimeOffset.MinValue, -1);
 
             Assert.True(result.Success);
-            Assert.Equal(new[] { 21.5f, 17f, 15.5f }, result.Data.Select(m => m.Pressure));
-            Assert.Equal(new[] { Eye.Right, Eye.Left, Eye.Right }, result.Data.Select(m => m.Eye).ToArray());
-            Assert.Equal(new[] { 3, 2, 1 }, result.Data.Select(m => m.Level).ToArray());
-            Assert.Equal(_data.Readings[0].Time, result.Data[2].MeasurementTime);
+            Assert.Equal(new[] { 14f, 21.5f, 17f, 15.5f }, result.Data.Select(m => m.Pressure));
+            Assert.Equal(new[] { Eye.Right, Eye.Right, Eye.Left, Eye.Right }, result.Data.Select(m => m.Eye).ToArray());
+            Assert.Equal(new[] { 5, 3, 2, 1 }, result.Data.Select(m => m.Level).ToArray());
+            Assert.Equal(_data.Readings[0].Time, result.Data[3].MeasurementTime);
         }
 
         [Theory]
